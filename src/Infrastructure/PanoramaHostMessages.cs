@@ -1,0 +1,50 @@
+namespace Ember.Infrastructure;
+
+internal sealed record PanoramaHostLoadCommand(
+    string ImageUrl,
+    string Caption,
+    int RevealDelayMs,
+    string DefaultYaw,
+    string DefaultPitch,
+    PanoramaHostPanoData PanoData,
+    long Version) : IPanoramaHostCommand
+{
+    /// <summary>
+    /// Fixed type tag for every load command; as a get-only property it is still written by the
+    /// serializer.
+    /// </summary>
+    public string Type => "load";
+}
+
+internal sealed record PanoramaHostPanoData(
+    int FullWidth,
+    int FullHeight,
+    int CroppedWidth,
+    int CroppedHeight,
+    int CroppedX,
+    int CroppedY);
+
+/// <summary>
+/// Every member is nullable so one envelope can deserialize any message from the page; properties
+/// absent from the JSON stay null, so check those the given Type needs.
+/// </summary>
+internal sealed record PanoramaHostMessageEnvelope
+{
+    public string? Type { get; init; }
+    public double? HeadingDeg { get; init; }
+    public double? ZoomLevel { get; init; }
+    public bool? AutoRotate { get; init; }
+    public bool? CanResetView { get; init; }
+    public string? Action { get; init; }
+    public string? Message { get; init; }
+    public string? Details { get; init; }
+    public long? Version { get; init; }
+}
+
+internal static class PanoramaHostCommands
+{
+    internal static PanoramaHostSimpleCommand ZoomIn { get; } = new("zoomIn");
+    internal static PanoramaHostSimpleCommand ZoomOut { get; } = new("zoomOut");
+    internal static PanoramaHostSimpleCommand ResetView { get; } = new("resetView");
+    internal static PanoramaHostSimpleCommand ToggleAutoRotate { get; } = new("toggleAutoRotate");
+}
