@@ -41,6 +41,8 @@ internal sealed record PanoramaHostMessageEnvelope
     public long? Version { get; init; }
 }
 
+internal sealed record PanoramaHostSimpleCommand(string Type) : IPanoramaHostCommand;
+
 internal static class PanoramaHostCommands
 {
     internal static PanoramaHostSimpleCommand ZoomIn { get; } = new("zoomIn");

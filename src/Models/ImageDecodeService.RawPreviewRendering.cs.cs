@@ -27,7 +27,7 @@ namespace Ember.Models
 
         // A Preview rendering that decoded materially below the sensor size.
         public bool IsPartialPreview =>
-            Rendering == RawRendering.Preview &&
+            Rendering == RawRendering.CameraPreview &&
             SensorWidth > 0 && SensorHeight > 0 &&
             System.Math.Max(PreviewWidth, PreviewHeight)
                 < System.Math.Max(SensorWidth, SensorHeight) * PartialPreviewCoverage;

@@ -60,5 +60,13 @@ public enum ViewerKind
 public enum RawDecodeMode
 {
     EmbeddedPreview = 0,
-    FullDecode = 1
+    FullDecode = 1,
+    /// <summary>
+    /// Accepts any embedded preview of at least 1024 px.
+    /// </summary>
+    FastDecode = 2,
+    /// <summary>
+    /// The default: the embedded preview first, with a silent full-RAW upgrade.
+    /// </summary>
+    Auto = 3
 }

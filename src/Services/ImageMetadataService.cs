@@ -143,8 +143,8 @@ public static class ImageMetadataService
         if (icc != null)
         {
             // Falls back to the colour space name when the profile has no description.
-            info.ColorProfile = icc.GetDescription(IccDirectory.TagProfileDescription)
-                                ?? icc.GetDescription(IccDirectory.TagColourSpace);
+            info.ColorProfile = icc.GetDescription(IccDirectory.TagTagDesc)
+                                ?? icc.GetDescription(IccDirectory.TagColorSpace);
         }
 
         // An AI result already on the object is kept; parsing runs only when none is set.
