@@ -421,16 +421,26 @@ public class ImageNavigationService : IDisposable
         // Enumeration covers 0.05 to 0.70, date reading covers 0.72 to 0.94, and 1.0 marks the
         // end.
         progress?.Report(0.72);
-        var sorted = sortOrder switch
+        var sorted = SortFiles(candidates, sortOrder, desc, progress, cancellationToken);
+
+        progress?.Report(1.0);
+        return sorted;
+    }
+
+    internal static List<string> SortFiles(
+        List<string> candidates,
+        ImageSortOrder sortOrder,
+        bool desc,
+        IProgress<double>? progress,
+        CancellationToken cancellationToken)
+    {
+        return sortOrder switch
         {
             ImageSortOrder.Date => SortFilesByDate(candidates, desc, progress, cancellationToken),
             ImageSortOrder.Alphabetical => SortFilesByName(candidates, desc),
             ImageSortOrder.Random => SortFilesByName(candidates, false),
             _ => candidates,
         };
-
-        progress?.Report(1.0);
-        return sorted;
     }
 
     private static bool ShouldIncludeFolderFile(string filePath, bool showHidden)

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Ember.Infrastructure;
-using Ember.Localisation;
 using Ember.Models;
 using Ember.Services;
 

@@ -1,8 +1,6 @@
-using Ember.Helpers;
 using Ember.Infrastructure;
 using Ember.Models;
 using Ember.Services;
-using Ember.Services.ContextSources;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
@@ -127,7 +125,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         CurrentResolutionMode = result.ResolutionMode;
         // Only FullWpf and Tiled count as full resolution. Any other mode leaves room for a later
         // upgrade.
-        _hasFullRes = result.ResolutionMode is RasterResolutionMode.FullWpf or RasterResolutionMode.Tiled;
+        _hasFullRes = result.ResolutionMode is RasterResolutionMode.Native or RasterResolutionMode.Tiled;
         // A finished load satisfies any pending upgrade request.
         PendingRequestedLevelPx = 0;
         UpdateCurrentColorPipelineDebugInfo(result.ColorPipelineDebugInfo);
@@ -184,7 +182,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         // A raster that reaches 95% of the native longest edge counts as native. For example, a
         // 6000 px image decoded at 5700 px qualifies.
-        return CurrentResolutionMode is RasterResolutionMode.FullWpf or RasterResolutionMode.Tiled
+        return CurrentResolutionMode is RasterResolutionMode.Native or RasterResolutionMode.Tiled
                || (_nativePixelWidth > 0 && CurrentRasterLongestEdgePx >= Math.Max(_nativePixelWidth, _nativePixelHeight) * 0.95);
     }
 
@@ -472,7 +470,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         if (PendingRequestedLevelPx <= 0)
             return;
 
-        RequestHigherResolutionInBackground(PendingRequestedLevelPx, RasterLoadReason.ZoomRefine, verifyThroughWorker: true);
+        RequestHigherResolutionInBackground(PendingRequestedLevelPx, RasterLoadReason.ZoomRefine, showSpinner: true);
     }
 
     private void RequestManagedPreviewUpgradeIfNeeded()
@@ -500,7 +498,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             ? CurrentRasterLongestEdgePx
             : GetPreviewTargetPx();
 
-        RequestHigherResolutionInBackground(targetLevel, RasterLoadReason.ManagedPreviewUpgrade, verifyThroughWorker: false);
+        RequestHigherResolutionInBackground(targetLevel, RasterLoadReason.ManagedPreviewUpgrade, showSpinner: false);
     }
 
     public event Action? ResetZoomRequested;
@@ -667,9 +665,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         SortAscendingCommand = new RelayCommand(() => SetSortDirection(SortDirection.Ascending), () => !_isMtpMode);
         SortDescendingCommand = new RelayCommand(() => SetSortDirection(SortDirection.Descending), () => !_isMtpMode);
         ExtractToDesktopCommand = new RelayCommand(ExtractToDesktop, () => _isArchiveMode && _hasValidImage);
-        ViewModeShrinkToFitCommand = new RelayCommand(() => SetViewMode(ViewMode.ShrinkToFit, reloadImage: true));
-        ViewModeFitCommand = new RelayCommand(() => SetViewMode(ViewMode.Fit, reloadImage: true));
-        ViewModeFillCommand = new RelayCommand(() => SetViewMode(ViewMode.Fill, reloadImage: true));
+        ViewModeShrinkToFitCommand = new RelayCommand(() => SetViewMode(ViewMode.ShrinkToFit, showToast: true));
+        ViewModeFitCommand = new RelayCommand(() => SetViewMode(ViewMode.Fit, showToast: true));
+        ViewModeFillCommand = new RelayCommand(() => SetViewMode(ViewMode.Fill, showToast: true));
         NextPageCommand = new RelayCommand(NavigateNextPage, () => _isMultiPage && _currentPage < _totalPages - 1);
         PreviousPageCommand = new RelayCommand(NavigatePreviousPage, () => _isMultiPage && _currentPage > 0);
         PasteFromClipboardCommand = new RelayCommand(PasteFromClipboard, CanPasteFromClipboard);

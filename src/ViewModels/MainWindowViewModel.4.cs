@@ -188,7 +188,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 OnPropertyChanged(nameof(SortOrder));
                 CurrentIndex = _navigation.CurrentIndex;
                 TotalCount   = _navigation.TotalCount;
-                RefreshNavigationChromeState(refreshStatus: true);
+                RefreshNavigationChromeState(forceFilmstripRebuild: true);
             });
         }
         catch { /* best effort — sorted selection is good enough */ }
@@ -222,7 +222,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     _navigation.SetExplicitFiles(filtered, targetFile, true, false);
                     _sortOrder = ImageSortOrder.Folder;
                     OnPropertyChanged(nameof(SortOrder));
-                    ApplyDeferredStartupNavigationResult(replaceWindowTitle: true);
+                    ApplyDeferredStartupNavigationResult(forceFilmstripRebuild: true);
                 });
 
                 return;
@@ -303,7 +303,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     mtpDisplayName = string.Concat(mtpDisplayName.AsSpan(0, 77), "...");
                 _currentTitleName = mtpDisplayName;
                 UpdateWindowTitle();
-                RefreshNavigationChromeState(refreshStatus: true);
+                RefreshNavigationChromeState(forceFilmstripRebuild: true);
                 CommandManager.InvalidateRequerySuggested();
 
                 if (_currentImageInfo != null)
@@ -387,14 +387,16 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             {
                 // SVG: load as native vector
                 IsAnimated = false;
+                ColorPipelineDebugInfo? svgColorInfo = null;
                 var svgResult = await Task.Run(() =>
                 {
                     token.ThrowIfCancellationRequested();
                     var result = ImageLoadService.LoadSvgVector(filePath);
+                    svgColorInfo = ImageLoadService.TakePendingColorPipelineDebugInfo();
                     token.ThrowIfCancellationRequested();
                     return result;
                 }, token);
-                UpdateCurrentColorPipelineDebugInfo(ImageLoadService.TakePendingColorPipelineDebugInfo());
+                UpdateCurrentColorPipelineDebugInfo(svgColorInfo);
 
                 _nativePixelWidth  = svgResult.NativeWidth;
                 _nativePixelHeight = svgResult.NativeHeight;
@@ -491,12 +493,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
             CurrentIndex = _navigation.CurrentIndex;
             TotalCount = _navigation.TotalCount;
-            RefreshNavigationChromeState(refreshStatus: false);
+            RefreshNavigationChromeState(forceFilmstripRebuild: false);
             UpdateWindowTitle();
 
             // Immediate image info from file system (before EXIF extraction).
             frameCount = _isAnimated ? _animationFrames?.Length : null;
-            ApplyImmediateImageInfo(filePath, displayName, frameCount: frameCount);
+            ApplyImmediateImageInfo(filePath, displayName, null, null, null, frameCount: frameCount);
 
             _hasValidImage = true;
             RefreshRatingAvailability();
@@ -890,7 +892,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 // Drops the slideshow once there is nothing left to advance to. CanStartSlideshow
                 // applies the same "more than one" rule.
                 if (_totalCount <= 1 && IsSlideshowRunning)
-                    StopSlideshow(refreshImmediately: false);
+                    StopSlideshow(showToast: false);
                 OnPropertyChanged(nameof(CanStartSlideshow));
                 OnPropertyChanged(nameof(SlideshowTooltipText));
                 OnPropertyChanged(nameof(ShowGoToImage));

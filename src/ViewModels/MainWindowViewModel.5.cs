@@ -167,7 +167,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 // switch it is left unset.
                 bool shouldPopulateArchiveDestRoot = !isFileSwitch;
 
-                var (src, path) = await GetArchiveLoadSourceAsync(filePath, ext, shouldPopulateArchiveDestRoot, destRoot, token);
+                var (src, path) = await GetArchiveLoadSourceAsync(filePath, ext, shouldPopulateArchiveDestRoot, null, token);
                 mtpBytes = src;
                 archiveSourcePath = path;
 
@@ -202,16 +202,18 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             {
                 IsAnimated = false;
                 // SVG: vector rendering instead of preview
+                ColorPipelineDebugInfo? svgColorInfo = null;
                 var (svgSource, svgW, svgH) = await Task.Run(() =>
                 {
                     // The token is checked on both sides of the synchronous load, because the load
                     // itself cannot be interrupted midway.
                     token.ThrowIfCancellationRequested();
                     var result = ImageLoadService.LoadSvgVector(filePath);
+                    svgColorInfo = ImageLoadService.TakePendingColorPipelineDebugInfo();
                     token.ThrowIfCancellationRequested();
                     return result;
                 }, token);
-                UpdateCurrentColorPipelineDebugInfo(ImageLoadService.TakePendingColorPipelineDebugInfo());
+                UpdateCurrentColorPipelineDebugInfo(svgColorInfo);
                 displaySource = svgSource;
                 _nativePixelWidth = svgW;
                 _nativePixelHeight = svgH;
@@ -494,7 +496,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         // Manual and managed-preview upgrades run even when the size check says no more resolution
         // is needed.
-        var requiresHigherTier = reason is RasterLoadReason.ManualUpgrade or RasterLoadReason.ManagedPreviewUpgrade;
+        var requiresHigherTier = reason is RasterLoadReason.NativeUpgrade or RasterLoadReason.ManagedPreviewUpgrade;
         if (!NeedsHigherResolution(requestedLevelPx) && !requiresHigherTier)
             return;
 
@@ -538,7 +540,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             var refineProgress = new Progress<double>(p =>
             {
                 if (!token.IsCancellationRequested)
-                    SpinnerProgressChanged?.Invoke(p);
+                    LoadProgressChanged?.Invoke(p);
             });
             var result = await Task.Run(() => LoadRasterLevelFromSource(
                 filePath, ext, request, cachedMtpBytes, archiveSourcePath, refineProgress), token);
@@ -643,7 +645,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             if (IsTemporaryCacheLocation(targetFile))
             {
                 var mtpResult = ExplorerSortService.FindExplorerFileListByFileName(cleanName);
-                sb.AppendLine($"  mtpResult: {(mtpResult == null ? "null" : $"{mtpResult.Value.Files.Count} files: {string.Join(", ", mtpResult.Value.FileNames.Take(10))}")}");
+                sb.AppendLine($"  mtpResult: {(mtpResult == null ? "null" : $"{mtpResult.Value.pidls.Count} files: {string.Join(", ", mtpResult.Value.displayNames.Take(10))}")}");
             }
 
             sb.AppendLine();

@@ -7,11 +7,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Ember.Models;
-using Ember.Infrastructure.Clipboard;
-using Ember.Infrastructure.Shell;
 using Ember.Services;
 using static Ember.Services.ArchiveService;
-using Ember.Services.Metadata;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Velopack;
@@ -51,14 +48,16 @@ namespace Ember.ViewModels
 
                 if (ext is ".svg" or ".svgz")
                 {
+                    ColorPipelineDebugInfo? svgColorInfo = null;
                     var (vectorSource, vectorWidth, vectorHeight) = await Task.Run(() =>
                     {
                         token.ThrowIfCancellationRequested();
                         var (src, width, height) = ImageLoadService.LoadSvgVector(filePath);
+                        svgColorInfo = ImageLoadService.TakePendingColorPipelineDebugInfo();
                         token.ThrowIfCancellationRequested();
                         return (src, width, height);
                     }, token);
-                    UpdateCurrentColorPipelineDebugInfo(ImageLoadService.TakePendingColorPipelineDebugInfo());
+                    UpdateCurrentColorPipelineDebugInfo(svgColorInfo);
                     _nativePixelWidth = vectorWidth;
                     _nativePixelHeight = vectorHeight;
                     CurrentRasterLongestEdgePx = Math.Max(vectorWidth, vectorHeight);
@@ -136,8 +135,8 @@ namespace Ember.ViewModels
                                 requestedLevel,
                                 GetKnownNativeLongestEdgePx(),
                                 reloadPage,
-                                wasNativeRaster && !usesTiledPipeline ? RasterLoadReason.ReloadPreservingResolution : RasterLoadReason.FreshLoad,
-                                PreferTiledPipeline: usesTiledPipeline);
+                                wasNativeRaster && !usesTiledPipeline ? RasterLoadReason.NativeUpgrade : RasterLoadReason.Initial,
+                                PreferStreamingFilePath: usesTiledPipeline);
                             var result = ImageLoadService.LoadRasterLevel(filePath, request, progress);
                             token.ThrowIfCancellationRequested();
                             return result;

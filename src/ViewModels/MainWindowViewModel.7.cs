@@ -353,10 +353,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     private void ApplyViewMode()
     {
         ImageStretch = Stretch.Uniform;
-        // Actual mode caps the displayed size at native pixels divided by the DPI scale, so one
+        // ShrinkToFit caps the displayed size at native pixels divided by the DPI scale, so one
         // image pixel maps to one screen pixel. For example, 3000 px at 1.5 scale becomes 2000
         // units.
-        if (_viewMode == ViewMode.Actual && _nativePixelWidth > 0)
+        if (_viewMode == ViewMode.ShrinkToFit && _nativePixelWidth > 0)
         {
             ImageMaxWidth = _nativePixelWidth / _dpiScale;
             ImageMaxHeight = _nativePixelHeight / _dpiScale;

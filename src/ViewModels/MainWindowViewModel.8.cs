@@ -110,7 +110,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 startFile = currentFile;
             }
 
-            _navigation.SetExplicitFiles(imageFilesOnly, startFile, false, reorderByNameThenDateForArchive: false);
+            _navigation.SetExplicitFiles(imageFilesOnly, startFile, false, preFiltered: false);
             InvalidatePreloadCache();
 
             CurrentIndex = _navigation.CurrentIndex;
@@ -218,7 +218,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // not hide it.
             handoffToImageLoad = needsInitialLoad;
 
-            _navigation.SetExplicitFiles(orderedFiles, startFile, false, reorderByNameThenDateForArchive: false);
+            _navigation.SetExplicitFiles(orderedFiles, startFile, false, preFiltered: false);
             InvalidatePreloadCache();
 
             // Selection list order is already computed; reflect that in the View menu.
@@ -348,12 +348,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
                     // The list comes from the whole folder, so it opens at its first entry rather
                     // than at the file currently shown.
-                    _navigation.SetExplicitFiles(explorerFiles, explorerFiles[0], true, reorderByNameThenDateForArchive: false);
+                    _navigation.SetExplicitFiles(explorerFiles, explorerFiles[0], true, preFiltered: false);
                     InvalidatePreloadCache();
                     _sortOrder = ImageSortOrder.Folder;
                     OnPropertyChanged(nameof(SortOrder));
                     OnPropertyChanged(nameof(SortDirection));
-                    BeginFolderResumeSession(droppedFolder, persistSelectedFile: true);
+                    BeginFolderResumeSession(droppedFolder, allowPrompt: true);
                     LoadCurrentImage();
                     TryPromptFolderResume();
                     return;
@@ -373,7 +373,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // starting at the first file.
             _navigation.SetFolderFiles(droppedFolder, files, files[0]);
             InvalidatePreloadCache();
-            BeginFolderResumeSession(droppedFolder, persistSelectedFile: true);
+            BeginFolderResumeSession(droppedFolder, allowPrompt: true);
             LoadCurrentImage();
             TryPromptFolderResume();
         }
@@ -643,11 +643,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
             // Set up navigation with in-memory keys
             _navigation.SetExplicitFiles(archiveInMemoryKeys, archiveInMemoryKeys[0], true,
-                reorderByNameThenDateForArchive: true);
+                preFiltered: true);
             _sortOrder = ImageSortOrder.Alphabetical;
             OnPropertyChanged(nameof(SortOrder));
             CurrentIndex = _navigation.CurrentIndex;
             TotalCount = _navigation.TotalCount;
+            OnPropertyChanged(nameof(ShowFolderNavigation));
             RefreshNavigationChromeState(true);
             InvalidatePreloadCache();
 
@@ -743,6 +744,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     StringComparison.OrdinalIgnoreCase));
                 break;
 
+            // The archive's own order, reversed when descending.
+            case ImageSortOrder.Archive:
+                if (desc)
+                    sortedList.Reverse();
+                break;
+
             default: // Alphabetical / Folder
                 if (desc)
                     sortedList.Sort((a, b) => string.Compare(
@@ -758,7 +765,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         // An empty archive never reaches archive mode, so sortedList[0] exists whenever
         // currentFile is null.
         _navigation.SetExplicitFiles(sortedList, currentFile ?? sortedList[0], true,
-            reorderByNameThenDateForArchive: true);
+            preFiltered: true);
         OnPropertyChanged(nameof(SortOrder));
 
         CurrentIndex = _navigation.CurrentIndex;
@@ -769,6 +776,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         {
             ImageSortOrder.Date => desc ? "Sort: By Date ↓" : "Sort: By Date ↑",
             ImageSortOrder.Random => "Sort: Random",
+            ImageSortOrder.Archive => "Sort: As in Archive",
             _ => desc ? "Sort: By Name ↓" : "Sort: By Name ↑"
         };
         ToastRequested?.Invoke(sortName);

@@ -6,12 +6,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using Ember.Animation;
 using Ember.Models;
-using Ember.Native;
 using Ember.Services;
-using Ember.Sessions;
-using Ember.Views;
 
 namespace Ember.ViewModels;
 
@@ -231,7 +227,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     public void SaveAndCleanup()
     {
         StopAnimation();
-        StopSlideshow(resetSelection: true);
+        StopSlideshow(showToast: false);
         SaveArchivePosition();
         SaveFolderPosition();
 
@@ -850,4 +846,33 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         byte[]? SourceBytes = null,
         Ember.Models.ColorPipelineDebugInfo? ColorPipelineDebugInfo = null,
         Ember.Models.RawRenderInfo? RawRenderInfo = null);
+
+    /// <summary>
+    /// The neighbours to preload: offsets 1..radius on both sides. The cache holds them and the
+    /// current image.
+    /// </summary>
+    private sealed class PreloadPlan(int radius)
+    {
+        public IEnumerable<int> Offsets => Enumerable.Range(1, radius).SelectMany(d => new[] { d, -d });
+        public int CacheCapacity => 2 * radius + 1;
+    }
+
+    /// <summary>
+    /// The source the detailed metadata is read from: entry bytes, a file path, or both.
+    /// </summary>
+    private readonly record struct DetailedMetadataRequest(
+        string SourceKey,
+        string DisplayName,
+        byte[]? SourceBytes,
+        string? SourcePath,
+        ArchiveService.ArchiveEntryInfo? ArchiveMetadata);
+
+    /// <summary>
+    /// What panorama detection ran for; a refresh for an equal request is skipped.
+    /// </summary>
+    private readonly record struct PanoramaAvailabilityRequest(
+        string? FilePath,
+        bool IsArchiveMode,
+        bool IsClipboardMode,
+        bool IsMtpMode);
 }

@@ -418,7 +418,7 @@ public partial class MainWindowViewModel
 
         try
         {
-            StartDelayedSpinner(() => !loaded && !token.IsCancellationRequested, token);
+            StartDelayedSpinner(() => loaded, token);
             var fileName = _isMtpMode
                 ? GetMtpDisplayName(filePath)
                 : _isArchiveMode
@@ -451,8 +451,9 @@ public partial class MainWindowViewModel
             // progress. In between, the progress value drives the display instead.
             var progress = new Progress<double>(f => SpinnerRequested?.Invoke(f < 0.02 || f >= 0.99));
 
+            var request = CreateCurrentLoadRequest(RasterLoadReason.Initial);
             RasterLoadResult result = await Task.Run(
-                () => ImageLoadService.LoadPage(filePath, ext, cachedBytes, archiveSourcePath, page, progress, token),
+                () => LoadRasterLevelFromSource(filePath, ext, request, cachedBytes, archiveSourcePath, progress),
                 token);
 
             // The result is applied even after cancellation, which keeps resolution state

@@ -377,7 +377,7 @@ public partial class MainWindowViewModel
         }
     }
 
-    private void CancelFilmstripThumbnailLoading(bool clearLoadingFlags)
+    private void CancelFilmstripThumbnailLoading(bool clearLoadingFlags = true)
     {
         _filmstripLoadCts?.Cancel();
         _filmstripLoadCts?.Dispose();

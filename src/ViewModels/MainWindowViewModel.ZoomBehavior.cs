@@ -1,12 +1,9 @@
 using System.Text.Json;
 using System.Windows;
 using WpfBrushes = System.Windows.Media.Brushes;
-using WinBitmapSourceConverter = System.Windows.Interop.BitmapSourceConverter;
 using Ember.Infrastructure;
-using Ember.Localisation;
 using Ember.Models;
 using Ember.Services;
-using Ember.Views;
 
 namespace Ember.ViewModels;
 

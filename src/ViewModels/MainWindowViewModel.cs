@@ -317,7 +317,7 @@ namespace Ember.ViewModels
         private bool _canResetZoom;
         private int _nativePixelWidth;
         private int _nativePixelHeight;
-        private RasterResolutionMode _currentResolutionMode = RasterResolutionMode.Screen;
+        private RasterResolutionMode _currentResolutionMode = RasterResolutionMode.Preview;
         private int _currentRasterLongestEdgePx;
         private int _pendingRequestedLevelPx;
         private int _monitorTargetPx;
