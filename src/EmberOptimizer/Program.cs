@@ -192,7 +192,7 @@ namespace EmberOptimizer
         /// Validates the whole catalog and throws one exception listing every failure, joined by ";
         /// ". Returns pass lines only when all checks hold.
         /// </summary>
-        static List<string> CatalogChecks()
+        internal static List<string> CatalogChecks()
         {
             List<Tweak> tweaks = Catalog.All();
             var failures = new List<string>();
