@@ -18,6 +18,7 @@ public static class AppPaths
     public static string ArchiveResumeFile { get; } = Path.Combine(DataRoot, "archiveresume.json");
     public static string FolderResumeFile { get; } = Path.Combine(DataRoot, "folderresume.json");
     public static string FileAssociationMetadataStateFile { get; } = Path.Combine(DataRoot, "fileassociations.state");
+    public static string ViewerOverridesFile { get; } = Path.Combine(DataRoot, "vieweroverrides.json");
 
     public static string MtpDebugLogPath { get; } = Path.Combine(LogRoot, "mtp-debug.log");
     public static string LargeImageTileDebugLogPath { get; } = Path.Combine(LogRoot, "largeimagetiles-debug.log");

@@ -103,7 +103,7 @@ public static class ViewerFileShellService
     {
         try
         {
-            Clipboard.SetText(text);
+            System.Windows.Clipboard.SetText(text);
             return true;
         }
         catch
@@ -117,7 +117,7 @@ public static class ViewerFileShellService
         try
         {
             // copy: true keeps the data on the clipboard after the application exits.
-            Clipboard.SetDataObject(CreateClipboardData(filePath, preview), copy: true);
+            System.Windows.Clipboard.SetDataObject(CreateClipboardData(filePath, preview), copy: true);
             return true;
         }
         catch

@@ -1,9 +1,7 @@
 using MetadataExtractor;
 using MetadataExtractor.Formats.Exif;
-using MetadataExtractor.Formats.Png;
 using MetadataExtractor.Formats.Jpeg;
 using MetadataExtractor.Formats.Icc;
-using MetadataExtractor.Formats.Xmp;
 using Ember.Models;
 using System;
 using System.Text.Json;

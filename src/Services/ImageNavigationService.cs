@@ -631,20 +631,11 @@ public class ImageNavigationService : IDisposable
                 var directories = MetadataExtractor.ImageMetadataReader.ReadMetadata(filePath);
                 var exifDir = directories.OfType<ExifSubIfdDirectory>().FirstOrDefault();
 
-                if (exifDir != null && exifDir.ContainsTag(ExifDirectoryBase.TagDateTimeOriginal))
+                // The EXIF date has no time zone and is compared with the local file times used
+                // as the fallback.
+                if (exifDir != null && MetadataExtractor.DirectoryExtensions.TryGetDateTime(exifDir, ExifDirectoryBase.TagDateTimeOriginal, out var parsed))
                 {
-                    var val = exifDir.GetObject(ExifDirectoryBase.TagDateTimeOriginal);
-                    // EXIF dates use colons between date parts, which is why the format is given
-                    // exactly. The result has no time zone and is compared with the local file
-                    // times used as the fallback.
-                    if (val is string strVal && DateTime.TryParseExact(strVal, "yyyy:MM:dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out DateTime parsed))
-                    {
-                        return parsed;
-                    }
-                    else if (val is DateTime dtVal)
-                    {
-                        return dtVal;
-                    }
+                    return parsed;
                 }
             }
             catch { }

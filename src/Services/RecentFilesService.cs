@@ -121,7 +121,7 @@ public class RecentFilesService
 
     public void Remove(string filePath)
     {
-        var entries = GetAll();
+        var entries = GetAll(forceReload: true);
         entries.RemoveAll(e => string.Equals(e.Path, filePath, StringComparison.OrdinalIgnoreCase));
         Save(entries);
         RemoveArchiveResumePosition(filePath);
