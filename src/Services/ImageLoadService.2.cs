@@ -213,8 +213,8 @@ public static partial class ImageLoadService
                 previewPage.Item2,
                 previewPage.Item3,
                 request.Reason == RasterLoadReason.ZoomRefine
-                    ? RasterResolutionMode.RefinedPreview
-                    : RasterResolutionMode.BasePreview);
+                    ? RasterResolutionMode.Level
+                    : RasterResolutionMode.Preview);
         }
 
         if (effectivePreferNative)
@@ -229,8 +229,8 @@ public static partial class ImageLoadService
             preview.Item2,
             preview.Item3,
             request.Reason == RasterLoadReason.ZoomRefine
-                ? RasterResolutionMode.RefinedPreview
-                : RasterResolutionMode.BasePreview);
+                ? RasterResolutionMode.Level
+                : RasterResolutionMode.Preview);
     }
 
     private static bool ShouldLoadNative(int targetLongestEdgePx, int nativeLongestEdgePx)
@@ -921,7 +921,7 @@ public static partial class ImageLoadService
                 // from the shrink; upscales are left unsharpened.
                 if (scaleX < 0.999 || scaleY < 0.999)
                 {
-                    sharpened = working.Sharpen(sigma: 0.5, x1: 0.0, m2: 3.0);
+                    sharpened = working.Sharpen(sigma: 0.5, m1: 0.0, m2: 3.0);
                     working = sharpened;
                 }
             }

@@ -4,7 +4,6 @@ using System.Windows.Media.Imaging;
 using ImageMagick;
 using NetVips;
 using Sdcb.LibRaw;
-using Sdcb.LibRaw.Natives;
 using Windows.Storage;
 
 namespace Ember.Services;
@@ -57,7 +56,7 @@ public static partial class ImageLoadService
         return image.Autorot();
     }
 
-    private static (System.Windows.Media.Imaging.BitmapSource Bitmap, int OriginalWidth, int OriginalHeight) LoadStreamingPreviewWithFallback(
+    private static (System.Windows.Media.Imaging.BitmapSource Bitmap, int NativeWidth, int NativeHeight) LoadStreamingPreviewWithFallback(
         string filePath,
         string ext,
         int maxWidth,
@@ -305,7 +304,7 @@ public static partial class ImageLoadService
     }
 
     /// <summary>Load preview for a specific page (multi-page TIFF).</summary>
-    public static (System.Windows.Media.Imaging.BitmapSource Bitmap, int OriginalWidth, int OriginalHeight) LoadPreview(
+    public static (System.Windows.Media.Imaging.BitmapSource Bitmap, int NativeWidth, int NativeHeight) LoadPreview(
         string filePath, int maxWidth, int page, IProgress<double>? progress = null)
     {
         // Diagnostics are reset before anything else, so leftover state from an earlier load is
@@ -346,7 +345,7 @@ public static partial class ImageLoadService
     }
 
     /// <summary>Load preview from in-memory bytes (for compressed archive entries).</summary>
-    public static (BitmapSource Bitmap, int OriginalWidth, int OriginalHeight) LoadPreview(
+    public static (BitmapSource Bitmap, int NativeWidth, int NativeHeight) LoadPreview(
         byte[] fileBytes, string extension, int maxWidth = 3840, IProgress<double>? progress = null)
     {
         ResetPendingLoadDiagnostics();
@@ -484,7 +483,7 @@ public static partial class ImageLoadService
     }
 
     /// <summary>Load preview with page support from in-memory bytes.</summary>
-    public static (BitmapSource Bitmap, int OriginalWidth, int OriginalHeight) LoadPreview(
+    public static (BitmapSource Bitmap, int NativeWidth, int NativeHeight) LoadPreview(
         byte[] fileBytes, string extension, int maxWidth, int page, IProgress<double>? progress = null)
     {
         ResetPendingLoadDiagnostics();
@@ -620,7 +619,7 @@ public static partial class ImageLoadService
         var ext = System.IO.Path.GetExtension(filePath).ToLowerInvariant();
 
         if (SvgFormats.Contains(ext))
-            return LoadSvgRaster(filePath, 384).Bitmap;
+            return LoadSvgRaster(filePath, 384).Source;
 
         if (RawFormats.Contains(ext))
         {

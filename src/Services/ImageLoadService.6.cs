@@ -537,7 +537,7 @@ public static partial class ImageLoadService
     /// <summary>
     /// Decode image from byte[] at reduced resolution using ImageMagick.
     /// </summary>
-    private static (BitmapSource bitmap, int nativeWidth, int nativeHeight) LoadPreviewMagickFromBytes(
+    private static (BitmapSource Bitmap, int OriginalWidth, int OriginalHeight) LoadPreviewMagickFromBytes(
         byte[] fileBytes, int maxWidth, IProgress<double>? progress = null, bool heif = false, int page = 0, string? extension = null)
     {
         // Check Ghostscript availability for the file's extension before decoding.
@@ -559,7 +559,7 @@ public static partial class ImageLoadService
         }
         else
         {
-            MagickIccToSrgb(image, primaries: null, extension: extension);
+            MagickIccToSrgb(image, sourceExtension: extension);
         }
 
         int nativeWidth = (int)image.Width;
@@ -583,7 +583,7 @@ public static partial class ImageLoadService
         if (heif && IsHeifHdrPq(fileBytes))
             ApplyPqToSdrToneMapping(image);
         else
-            MagickIccToSrgb(image, primaries: null, extension: extension);
+            MagickIccToSrgb(image, sourceExtension: extension);
 
         return MagickToBitmapSource(image);
     }

@@ -82,7 +82,7 @@ public static partial class ImageLoadService
 
     private static readonly double[] PqToLinearLut = BuildPqToLinearLut();
 
-    private static (BitmapSource image, int originalW, int originalH) LoadPreviewWicFromBytes(
+    private static (BitmapSource Bitmap, int OriginalWidth, int OriginalHeight) LoadPreviewWicFromBytes(
         byte[] fileBytes, int maxWidth,
         IProgress<double>? progress = null,
         string? extension = null)
@@ -133,7 +133,7 @@ public static partial class ImageLoadService
             originalH = transformed.PixelHeight;
         }
 
-        CaptureColorPipelineDebugInfo(CreateWicColorPipelineDebugInfo(path: null, fileBytes));
+        CaptureColorPipelineDebugInfo(CreateWicColorPipelineDebugInfo(filePath: null, fileBytes));
         progress?.Report(1.0);
         return (transformed, originalW, originalH);
     }
@@ -150,7 +150,7 @@ public static partial class ImageLoadService
             bitmap.Freeze();
         }
 
-        CaptureColorPipelineDebugInfo(CreateWicColorPipelineDebugInfo(path: null, fileBytes));
+        CaptureColorPipelineDebugInfo(CreateWicColorPipelineDebugInfo(filePath: null, fileBytes));
         return string.IsNullOrWhiteSpace(extension)
             ? bitmap
             : ApplyExifOrientation(bitmap, ReadExifOrientation(fileBytes, extension));
@@ -217,11 +217,11 @@ public static partial class ImageLoadService
         {
             Image image;
             if (ext == ".gif")
-                image = Image.GifloadBuffer(fileBytes, n: -1, all: true);
+                image = Image.GifloadBuffer(fileBytes, n: -1, memory: true);
             else if (ext == ".webp")
-                image = Image.WebploadBuffer(fileBytes, n: -1, all: true);
+                image = Image.WebploadBuffer(fileBytes, n: -1, memory: true);
             else if (ext == ".avif")
-                image = Image.HeifloadBuffer(fileBytes, n: -1, all: true);
+                image = Image.HeifloadBuffer(fileBytes, n: -1, memory: true);
             else
                 return null;
 
@@ -316,7 +316,7 @@ public static partial class ImageLoadService
                 var frames = new BitmapSource[nPages];
                 for (int i = 0; i < nPages; i++)
                 {
-                    using var strip = useImage.Crop(0, frameBounds[i].offset, frameStripWidth, frameBounds[i].height);
+                    using var strip = useImage.Crop(0, frameBounds[i].Top, frameStripWidth, frameBounds[i].Height);
                     frames[i] = VipsToBitmapSource(strip);
                 }
 

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
-using Ember.Helpers;
 using ImageMagick;
 using MetadataExtractor;
 using MetadataExtractor.Formats.Exif;
@@ -411,10 +410,10 @@ public static partial class ImageLoadService
             {
                 ApplyPqToSdrToneMapping(image);
                 CaptureColorPipelineDebugInfo(CreateMagickColorPipelineDebugInfo(
-                    convertedToSrgb: false,
+                    manualSrgbConversion: false,
                     hasEmbeddedProfile: true,
-                    assumedSrgb: true,
-                    note: "HDR PQ HEIF detected from container metadata and tone-mapped to SDR before WPF presentation."));
+                    usesHdrToneMapping: true,
+                    notes: "HDR PQ HEIF detected from container metadata and tone-mapped to SDR before WPF presentation."));
                 // The tone-mapped pixels are already display-referred sRGB, so the ICC transform
                 // is skipped.
                 return;
@@ -427,25 +426,25 @@ public static partial class ImageLoadService
             {
                 image.TransformColorSpace(ColorProfiles.SRGB);
                 CaptureColorPipelineDebugInfo(CreateMagickColorPipelineDebugInfo(
-                    convertedToSrgb: true,
+                    manualSrgbConversion: true,
                     hasEmbeddedProfile: true,
-                    assumedSrgb: false));
+                    usesHdrToneMapping: false));
             }
             else if (extension is not null && GhostscriptFormats.Contains(extension))
             {
                 NormalizeGhostscriptColorSpaceForDisplay(image);
                 CaptureColorPipelineDebugInfo(CreateMagickColorPipelineDebugInfo(
-                    convertedToSrgb: false,
+                    manualSrgbConversion: false,
                     hasEmbeddedProfile: false,
-                    assumedSrgb: false,
-                    note: "Ghostscript/PostScript raster output was normalized for display without an embedded ICC profile."));
+                    usesHdrToneMapping: false,
+                    notes: "Ghostscript/PostScript raster output was normalized for display without an embedded ICC profile."));
             }
             else
             {
                 CaptureColorPipelineDebugInfo(CreateMagickColorPipelineDebugInfo(
-                    convertedToSrgb: false,
+                    manualSrgbConversion: false,
                     hasEmbeddedProfile: false,
-                    assumedSrgb: false));
+                    usesHdrToneMapping: false));
             }
         }
         catch
@@ -806,7 +805,7 @@ public static partial class ImageLoadService
     }
 
     // --- WIC preview (fallback) ---
-    private static (BitmapSource, int origW, int origH) LoadPreviewWic(string filePath, int maxWidth,
+    private static (BitmapSource Bitmap, int origW, int origH) LoadPreviewWic(string filePath, int maxWidth,
                                                                         IProgress<double>? progress = null)
     {
         int origW = 0, origH = 0;

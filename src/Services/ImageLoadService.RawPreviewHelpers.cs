@@ -191,8 +191,13 @@ public static partial class ImageLoadService
     }
 
     private static BitmapSource? TryLoadEmbeddedRawPreviewMagick(
-        string filePath, int maxSize, bool requireMinSize = true, bool captureColorPipelineDebugInfo = false)
+        string filePath, int maxSize, bool requireMinSize = true, bool captureColorPipelineDebugInfo = false,
+        bool includeEmbeddedExifThumbnail = false, bool preferLargeCameraPreview = true)
     {
+        // Without a preference for the large camera preview, the small EXIF (IFD1) thumbnail is
+        // tried first; it is used when it already reaches maxSize.
+        if (includeEmbeddedExifThumbnail && !preferLargeCameraPreview && TryLoadEmbeddedExifThumbnail(filePath, maxSize) is { } exifThumbnail)
+            return exifThumbnail;
         try
         {
             using var image = new MagickImage();
@@ -268,11 +273,13 @@ public static partial class ImageLoadService
             if (byteCount <= 0)
                 return null;
 
-            var offset = thumb.AdjustedThumbnailOffset;
+            using var fs = File.OpenRead(filePath);
+            var head = new byte[(int)Math.Min(fs.Length, 65536)];
+            fs.ReadExactly(head);
+            var offset = GetThumbnailFileOffset(thumb, head);
             if (offset == null || offset < 0)
                 return null;
 
-            using var fs = File.OpenRead(filePath);
             // The range is checked against the file length before seeking, so a thumbnail that
             // ends past the file end returns null instead of a short read.
             if ((long)offset + byteCount > fs.Length)
@@ -311,7 +318,7 @@ public static partial class ImageLoadService
             if (len <= 0)
                 return null;
 
-            var offset = thumb.AdjustedThumbnailOffset;
+            var offset = GetThumbnailFileOffset(thumb, fileBytes);
             // The bounds check comes before the copy, so BlockCopy never reads past the end of the
             // in-memory file.
             if (offset == null || offset < 0 || (long)offset + len > fileBytes.Length)
@@ -327,6 +334,20 @@ public static partial class ImageLoadService
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// The IFD1 thumbnail offset is stored relative to the TIFF header, which starts a TIFF file and
+    /// follows "Exif\0\0" in a JPEG's APP1 segment.
+    /// </summary>
+    private static int? GetThumbnailFileOffset(ExifThumbnailDirectory thumb, ReadOnlySpan<byte> head)
+    {
+        if (!thumb.TryGetInt32(ExifThumbnailDirectory.TagThumbnailOffset, out var offset))
+            return null;
+        if (head.Length < 2 || head[0] != 0xFF || head[1] != 0xD8)
+            return offset;
+        var exifHeader = head.IndexOf("Exif\0\0"u8);
+        return exifHeader < 0 ? null : offset + exifHeader + 6;
     }
 
     private static BitmapSource? DecodeEmbeddedThumbnail(
@@ -727,7 +748,7 @@ public static partial class ImageLoadService
         return UseTemporaryDecodeFile(fileBytes, extension, path => LoadThumbnail(path, maxSize));
     }
 
-    private static (BitmapSource image, int width, int height) LoadPreviewRawFromBytesViaTempFile(
+    private static (BitmapSource Bitmap, int OriginalWidth, int OriginalHeight) LoadPreviewRawFromBytesViaTempFile(
         byte[] fileBytes, string extension, int maxWidth, IProgress<double>? progress = null)
     {
         return UseTemporaryDecodeFile(fileBytes, extension, path => LoadPreview(path, maxWidth, progress));

@@ -16,7 +16,6 @@ using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
 using BitmapSource = System.Windows.Media.Imaging.BitmapSource;
 using ColorSpace = ImageMagick.ColorSpace;
 using Ember.Infrastructure;
-using Ember.Logging;
 using Ember.Models;
 
 namespace Ember.Services;
@@ -692,7 +691,7 @@ public static partial class ImageLoadService
                 preview.Bitmap,
                 preview.NativeWidth,
                 preview.NativeHeight,
-                request.Reason == RasterLoadReason.ZoomRefine ? RasterResolutionMode.Fit : RasterResolutionMode.Draft);
+                request.Reason == RasterLoadReason.ZoomRefine ? RasterResolutionMode.Level : RasterResolutionMode.Preview);
         }
 
         if (loadNative)
@@ -719,7 +718,7 @@ public static partial class ImageLoadService
             previewResult.Bitmap,
             previewResult.NativeWidth,
             previewResult.NativeHeight,
-            request.Reason == RasterLoadReason.ZoomRefine ? RasterResolutionMode.Fit : RasterResolutionMode.Draft);
+            request.Reason == RasterLoadReason.ZoomRefine ? RasterResolutionMode.Level : RasterResolutionMode.Preview);
     }
 
     /// <summary>Byte-buffer counterpart of the path-based <see cref="LoadRasterLevel"/>.</summary>
@@ -746,7 +745,7 @@ public static partial class ImageLoadService
                 preview.Bitmap,
                 preview.NativeWidth,
                 preview.NativeHeight,
-                request.Reason == RasterLoadReason.ZoomRefine ? RasterResolutionMode.Fit : RasterResolutionMode.Draft);
+                request.Reason == RasterLoadReason.ZoomRefine ? RasterResolutionMode.Level : RasterResolutionMode.Preview);
         }
 
         if (loadNative)
@@ -764,7 +763,7 @@ public static partial class ImageLoadService
             previewResult.Bitmap,
             previewResult.NativeWidth,
             previewResult.NativeHeight,
-            request.Reason == RasterLoadReason.ZoomRefine ? RasterResolutionMode.Fit : RasterResolutionMode.Draft);
+            request.Reason == RasterLoadReason.ZoomRefine ? RasterResolutionMode.Level : RasterResolutionMode.Preview);
     }
 
     /// <summary>
@@ -934,7 +933,7 @@ public static partial class ImageLoadService
             SensorWidth = Math.Max(sensorWidth, 0),
             SensorHeight = Math.Max(sensorHeight, 0),
             FullRawAvailable = true,
-            CameraPreviewAvailable = GetEffectiveRawDecodeMode(filePath) != RawDecodeMode.FullRaw
+            CameraPreviewAvailable = GetEffectiveRawDecodeMode(filePath) != RawDecodeMode.FullDecode
         };
     }
 

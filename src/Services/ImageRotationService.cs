@@ -104,16 +104,21 @@ public static class ImageRotationService
         {
             // ImageMagick — auto-orient first so the rotation is applied to the
             // orientation the user sees.
-            using (var image = new MagickImage(filePath))
+            // Every frame is read and transformed, so animations and multi-page files keep them
+            // all; ImageMagick moves each frame's page offset along with it.
+            using (var images = new MagickImageCollection(filePath))
             {
-                // Without this, an existing orientation tag would be applied on top of the new
-                // pixel rotation and the result would be turned twice.
-                image.AutoOrient();
-                transform(image);
-                ApplyLossyFormatQuality(image, ext);
+                foreach (var image in images.Cast<MagickImage>())
+                {
+                    // Without this, an existing orientation tag would be applied on top of the new
+                    // pixel rotation and the result would be turned twice.
+                    image.AutoOrient();
+                    transform(image);
+                    ApplyLossyFormatQuality(image, ext);
+                }
                 // Writing to a sibling temp file keeps the original intact if encoding fails
                 // partway.
-                image.Write(tempFile);
+                images.Write(tempFile);
             }
 
             // Overwrite is required because the original still exists at this point.
@@ -242,7 +247,8 @@ public static class ImageRotationService
 
     /// <summary>
     /// Composes the existing orientation with the requested change as 2x2 matrices, delta applied
-    /// after current. Example: current 6 (0,1,-1,0) plus Rotate90Clockwise (0,1,-1,0) gives
+    /// after current; the table maps display to stored, so the product is current × delta.
+    /// Example: current 6 (0,1,-1,0) plus Rotate90Clockwise (0,1,-1,0) gives
     /// (-1,0,0,-1), which is orientation 3, so two quarter turns make a half turn.
     /// </summary>
     private static ushort ComposeOrientation(ushort currentOrientation, OrientationChange orientationChange)
@@ -251,10 +257,10 @@ public static class ImageRotationService
         var delta = GetOrientationTransform((ushort)orientationChange);
 
         var composed = new OrientationTransform(
-            delta.M11 * current.M11 + delta.M12 * current.M21,
-            delta.M11 * current.M12 + delta.M12 * current.M22,
-            delta.M21 * current.M11 + delta.M22 * current.M21,
-            delta.M21 * current.M12 + delta.M22 * current.M22);
+            current.M11 * delta.M11 + current.M12 * delta.M21,
+            current.M11 * delta.M12 + current.M12 * delta.M22,
+            current.M21 * delta.M11 + current.M22 * delta.M21,
+            current.M21 * delta.M12 + current.M22 * delta.M22);
 
         // Every product of two of the eight matrices is again one of the eight, so the fallback to
         // 1 is not reached for valid inputs.

@@ -566,7 +566,7 @@ public static class LargeImageProxyCacheService
         {
             // The profile is attached to a copy, and IccTransform reads it from there because
             // embedded is true.
-            using var profiled = image.Mutate(mutable => mutable.Set("icc-profile-data", iccProfile));
+            using var profiled = image.Mutate(mutable => mutable.Set(GValue.BlobType, "icc-profile-data", iccProfile));
             return profiled.IccTransform("srgb", embedded: true);
         }
         catch

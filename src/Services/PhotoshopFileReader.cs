@@ -57,7 +57,7 @@ public static partial class PhotoshopFileReader
                 // one that fails to decode lets the scan continue.
                 if (id != ThumbnailResourceIdOld && id != ThumbnailResourceId) return false;
                 stream.Position = dataStart;
-                thumbnail = TryReadThumbnailResource(stream, dataLength);
+                thumbnail = TryReadThumbnailResource(stream, dataLength, swapRedBlue: id == ThumbnailResourceIdOld);
                 return thumbnail is not null;
             });
             return thumbnail;
@@ -545,9 +545,10 @@ public static partial class PhotoshopFileReader
 
     /// <summary>
     /// Payload: big-endian uint format (1 = kJpegRGB, 0 = kRawRGB). Only the JPEG form is
-    /// decoded; everything else is rejected.
+    /// decoded; everything else is rejected. The legacy resource 1033 holds its JPEG in BGR order,
+    /// so <paramref name="swapRedBlue"/> swaps it back.
     /// </summary>
-    private static BitmapSource? TryReadThumbnailResource(Stream stream, long dataLength)
+    private static BitmapSource? TryReadThumbnailResource(Stream stream, long dataLength, bool swapRedBlue = false)
     {
         const int headerSize = 28; // format through planes inclusive
         if (dataLength <= headerSize) return null;
@@ -575,7 +576,17 @@ public static partial class PhotoshopFileReader
                 BitmapCreateOptions.PreservePixelFormat,
                 BitmapCacheOption.OnLoad);
             frame.Freeze();
-            return frame;
+            if (!swapRedBlue) return frame;
+
+            // The RGB bytes are read back as BGR, which swaps red and blue.
+            FormatConvertedBitmap rgb = new FormatConvertedBitmap(frame, PixelFormats.Rgb24, null, 0);
+            int stride = rgb.PixelWidth * 3;
+            byte[] pixels = new byte[stride * rgb.PixelHeight];
+            rgb.CopyPixels(pixels, stride, 0);
+            BitmapSource swapped = BitmapSource.Create(
+                rgb.PixelWidth, rgb.PixelHeight, 96, 96, PixelFormats.Bgr24, null, pixels, stride);
+            swapped.Freeze();
+            return swapped;
         }
         catch { return null; }
     }
