@@ -267,7 +267,7 @@ public static partial class ImageLoadService
     }
 
     // --- SVG load ---
-    public static (ImageSource, int, int) LoadSvgVector(string filePath)
+    public static (ImageSource Image, int NativeWidth, int NativeHeight) LoadSvgVector(string filePath)
     {
         // Cheap path: SVG is usually vector. Parse it into a WPF DrawingImage and
         // let WPF rasterize only what is needed for the currently visible window.
