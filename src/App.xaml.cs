@@ -34,6 +34,12 @@ public partial class App : WpfApp
     private bool _mutexOwned; // true once THIS process owns the mutex
     private int _fatalShutdownStarted;
 
+    public App()
+    {
+        // Velopack's install, update and uninstall hooks must run before WPF starts.
+        Velopack.VelopackApp.Build().Run();
+    }
+
     protected override void OnStartup(StartupEventArgs e)
     {
         AppPaths.MigrateLegacyUserData();
@@ -123,6 +129,7 @@ public partial class App : WpfApp
                 // Pipe was unavailable for the remaining files — fall through so this
                 // instance takes ownership and loads them itself.
                 args = forwardedFiles;
+                cliArgs = CommandLineParser.Parse(args);
                 // This process never owns the mutex, so it starts no pipe server and no batch
                 // timer, and later launches cannot forward into it.
                 fileToOpen = args[0];

@@ -22,6 +22,7 @@ public static class AppPaths
     public static string MtpDebugLogPath { get; } = Path.Combine(LogRoot, "mtp-debug.log");
     public static string LargeImageTileDebugLogPath { get; } = Path.Combine(LogRoot, "largeimagetiles-debug.log");
     public static string LargeImageTileDebugFlagPath { get; } = Path.Combine(DataRoot, "largeimagetiles-debug.flag");
+    public static string InitialSetupPromptFlagPath { get; } = Path.Combine(DataRoot, "initialsetup-prompted.flag");
 
     /// <summary>
     /// Older versions kept the user's files in the roaming profile. Each file moves once; a file

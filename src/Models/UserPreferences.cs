@@ -15,6 +15,10 @@ public sealed class UserPreferences
     public MouseWheelMode MouseWheelMode { get; set; }
     public RawDecodeMode RawDecodeMode { get; set; } = RawDecodeMode.Auto;
     public AppUpdateMode AppUpdateMode { get; set; }
+    /// <summary>
+    /// The Velopack release feed: a URL or a local folder. Null or empty means no update source.
+    /// </summary>
+    public string? UpdateFeedUrl { get; set; }
     public bool ShowRecentFiles { get; set; } = true;
     public bool OpenInFullscreen { get; set; }
     public bool AlwaysOnTop { get; set; }

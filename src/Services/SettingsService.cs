@@ -155,6 +155,7 @@ public class SettingsService
             MouseWheelMode = prefs.MouseWheelMode,
             RawDecodeMode = prefs.RawDecodeMode,
             AppUpdateMode = prefs.AppUpdateMode,
+            UpdateFeedUrl = prefs.UpdateFeedUrl,
             ShowRecentFiles = prefs.ShowRecentFiles,
             OpenInFullscreen = prefs.OpenInFullscreen,
             AlwaysOnTop = prefs.AlwaysOnTop,
