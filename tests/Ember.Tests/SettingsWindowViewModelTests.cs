@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Ember.Models;
 using Ember.Services;
 using Ember.ViewModels;
@@ -8,14 +7,6 @@ namespace Ember.Tests;
 
 public class SettingsWindowViewModelTests
 {
-    // AppPaths roots at LocalApplicationData, which follows XDG_DATA_HOME on Linux and must exist.
-    [ModuleInitializer]
-    internal static void UseTempDataRoot()
-    {
-        var root = Directory.CreateTempSubdirectory("ember-tests-").FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
-    }
-
     [Fact]
     public void SlideshowIntervalIsClampedSavedAndAnnounced()
     {
