@@ -1,3 +1,6 @@
+using System.Text.Json;
+using Ember.Models;
+
 namespace Ember.Infrastructure;
 
 internal interface IPanoramaHostCommand
@@ -53,5 +56,60 @@ internal static class PanoramaHostContract
         internal const string Delete = "delete";
         internal const string DeletePermanent = "deletePermanent";
         internal const string OpenContextMenu = "openContextMenu";
+    }
+
+    /// <summary>
+    /// Virtual host the window maps to the image's folder; the page loads the image from it.
+    /// </summary>
+    internal const string ImageHostName = "ember-image.local";
+
+    /// <summary>
+    /// camelCase on the wire, both ways; the page reads and writes the same property names.
+    /// </summary>
+    internal static JsonSerializerOptions SerializerOptions { get; } = new(JsonSerializerDefaults.Web);
+
+    /// <summary>
+    /// Written with the runtime type, so a load command carries its own properties and not only
+    /// Type.
+    /// </summary>
+    internal static string SerializeCommand(IPanoramaHostCommand command)
+        => JsonSerializer.Serialize(command, command.GetType(), SerializerOptions);
+
+    /// <summary>
+    /// Null for text that is not a message object.
+    /// </summary>
+    internal static PanoramaHostMessageEnvelope? ParseMessage(string json)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<PanoramaHostMessageEnvelope>(json, SerializerOptions);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// GPano values the file leaves out fall back to the whole image as a full 2:1 panorama, with
+    /// the image centred vertically when it is shorter than that.
+    /// </summary>
+    internal static PanoramaHostLoadCommand CreateLoadCommand(string filePath, PanoramaMetadata metadata, long version)
+    {
+        var fullWidth = metadata.FullWidth ?? metadata.ImageWidth;
+        var fullHeight = metadata.FullHeight ?? fullWidth / 2;
+        var croppedHeight = metadata.CroppedHeight ?? metadata.ImageHeight;
+        var panoData = new PanoramaHostPanoData(
+            fullWidth,
+            fullHeight,
+            metadata.CroppedWidth ?? metadata.ImageWidth,
+            croppedHeight,
+            metadata.CroppedX ?? 0,
+            metadata.CroppedY ?? Math.Max(0, (fullHeight - croppedHeight) / 2));
+
+        var fileName = Path.GetFileName(filePath);
+        // The version in the query keeps the page from reusing a cached copy of an earlier load.
+        var imageUrl = $"https://{ImageHostName}/{Uri.EscapeDataString(fileName)}?v={version}";
+        return new PanoramaHostLoadCommand(imageUrl, fileName, 150, "0deg", "0deg", panoData, version);
     }
 }
