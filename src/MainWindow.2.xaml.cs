@@ -17,8 +17,8 @@ using Drawing = System.Drawing;
 using Microsoft.Win32;
 using Ember.Controls;
 using Ember.Infrastructure;
+using static Ember.Infrastructure.WindowConstants;
 using Ember.Models;
-using Ember.Resources;
 using Ember.Services;
 using Ember.Windows;
 
@@ -504,7 +504,7 @@ public partial class MainWindow : Window, IViewerWindow
             _spinnerStoryboard ??= new Storyboard();
             if (_spinnerStoryboard.Children.Count == 0)
             {
-                var animation = new DoubleAnimation(0, MinimumWindowHeightDip, new Duration(TimeSpan.FromMilliseconds(800)))
+                var animation = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromMilliseconds(800)))
                 {
                     RepeatBehavior = RepeatBehavior.Forever
                 };
@@ -596,7 +596,7 @@ public partial class MainWindow : Window, IViewerWindow
             return;
 
         // About 25 ms per DIP still to grow, capped at 800 ms. A 10 DIP gap animates over 250 ms.
-        var durationMs = Math.Clamp((targetWidth - currentWidth) * 25, BottomRevealZoneHeightDip, 800.0);
+        var durationMs = Math.Min((targetWidth - currentWidth) * 25, 800.0);
         var animation = new DoubleAnimation(
             currentWidth, targetWidth,
             new Duration(TimeSpan.FromMilliseconds(durationMs)));

@@ -1,20 +1,12 @@
-using Ember.Adapters.Decoding;
 using Ember.Infrastructure;
-using BackdropEffect = Ember.UI.Styles.ModernBackdropEffect;
+using static Ember.Infrastructure.WindowConstants;
 using Ember.Models;
 using Ember.Services;
-using Ember.Updates;
 using Ember.ViewModels;
-using Ember.UI.Controls;
 using Ember.Windows;
-using Ember.Holster;
-using Ember.UI.Styles;
-using Ember.Localization;
-using Ember.UI.Assets;
 using Microsoft.Win32;
 using System.IO;
 using System.Linq;
-using System.Reflection.Metadata;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
@@ -536,6 +528,7 @@ namespace Ember
                 oneToOneZoom = Math.Max(oneToOneX, oneToOneY);
             }
 
+            _oneToOneZoom = oneToOneZoom;
             ZoomBorder.SetOneToOneZoom(oneToOneZoom);
             _viewModel.SetOneToOneZoom(oneToOneZoom);
         }
@@ -580,9 +573,9 @@ namespace Ember
                 viewportDip.Width / unclampedNativeW,
                 viewportDip.Height / unclampedNativeH);
 
-            // In actual size mode, or under the native clamp, small images are not enlarged past
+            // In shrink-to-fit mode, or under the native clamp, small images are not enlarged past
             // their native size; other modes may upscale to fill.
-            if (useNativeClamp || viewMode == ViewMode.ActualSize)
+            if (useNativeClamp || viewMode == ViewMode.ShrinkToFit)
             {
                 fitScale = Math.Min(fitScale, 1.0);
             }

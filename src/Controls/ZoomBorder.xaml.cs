@@ -932,7 +932,7 @@ namespace Ember.Controls
                 // The precision factor is 1.25 raised to delta/120. So a 60 delta gives about
                 // 1.118, a -30 delta about 0.946, and a full 120 gives exactly 1.25. This is the
                 // same step as one standard detent, spread continuously.
-                double factor = Math.Pow(RasterWarmupCacheScale, e.Delta / StandardWheelDelta);
+                double factor = Math.Pow(1 + ZoomStep, e.Delta / StandardWheelDelta);
                 // Precision zooms apply instantly, without animation. Trackpads send many small
                 // deltas per second, and each one restarting a 600 ms ease would make the view lag
                 // far behind the fingers.
