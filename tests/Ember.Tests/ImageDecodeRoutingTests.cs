@@ -82,7 +82,7 @@ public class ImageDecodeRoutingTests
         using var plane = NetVips.Image.NewFromMemory(new byte[] { 100, 150, 200 }, 1, 1, 3, NetVips.Enums.BandFormat.Uchar)
             .Copy(interpretation: NetVips.Enums.Interpretation.Srgb);
         using var converted = (NetVips.Image)apply.Invoke(null, [plane, ColorProfiles.AdobeRGB1998.ToByteArray()])!;
-        Assert.NotEqual(new byte[] { 100, 150, 200 }, converted.Cast(NetVips.Enums.BandFormat.Uchar).WriteToMemory());
+        Assert.NotEqual(new byte[] { 100, 150, 200 }, converted.Cast(NetVips.Enums.BandFormat.Uchar).WriteToMemory<byte>());
     }
 
     [Fact]
