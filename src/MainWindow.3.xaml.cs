@@ -123,7 +123,8 @@ public partial class MainWindow : Window, IViewerWindow
     {
         _launchRequest = launchRequest;
         _homeWindow = homeWindow;
-        _launchedFromHome = homeWindow != null;
+        // A launch from the command line hands over a home window that has not been shown yet.
+        _launchedFromHome = homeWindow is { IsVisible: true };
         _isArchiveStartup = launchRequest.IsArchive;
         _archivePath = launchRequest.IsArchive ? launchRequest.FilePath : null;
         _preferences = new SettingsService().LoadPreferences();
@@ -169,7 +170,7 @@ public partial class MainWindow : Window, IViewerWindow
             CancelFilmstripScrollAnimation, AnimateFilmstripToOffset);
 
         Topmost = _preferences.AlwaysOnTop;
-        if (homeWindow is { WindowState: WindowState.Normal })
+        if (_launchedFromHome && homeWindow is { WindowState: WindowState.Normal })
         {
             // The viewer takes the place of the home window it replaces.
             Left = homeWindow.Left;
@@ -881,31 +882,31 @@ public partial class MainWindow : Window, IViewerWindow
 
     private void OpenSettings()
     {
-        ViewerSettingsWindowHelper.ShowOrActivate(this, _settingsWindow, window =>
-        {
-            _settingsWindow = window;
-            if (window == null)
-                ApplySavedPreferences();
-        });
+        ViewerSettingsWindowHelper.ShowOrActivate(this, _settingsWindow, window => _settingsWindow = window,
+            vm => vm.PreferencesChanged += ApplySavedPreference);
     }
 
-    private void ApplySavedPreferences()
+    /// <summary>
+    /// The settings window saves each change at once. The view model takes it too, since its own
+    /// save on exit writes some of these fields back.
+    /// </summary>
+    private void ApplySavedPreference(string name, UserPreferences saved)
     {
-        // The settings window saves to disk. The view model takes the changed values, since its
-        // own save on exit writes these fields back.
-        var previous = _preferences;
-        _preferences = new SettingsService().LoadPreferences();
-        if (_preferences.AnimationMode != previous.AnimationMode)
-            _viewModel.SetAnimationMode(_preferences.AnimationMode);
-        if (_preferences.ChromeMode != previous.ChromeMode)
-            _viewModel.SetChromeModeFromSettings(_preferences.ChromeMode);
-        if (_preferences.ImageCacheMode != previous.ImageCacheMode)
-            _viewModel.SetImageCacheMode(_preferences.ImageCacheMode);
-        if (_preferences.RawDecodeMode != previous.RawDecodeMode)
-            _viewModel.SetRawDecodeMode(_preferences.RawDecodeMode);
-        ZoomBorder.UseAnimations = UseAnyAnimations;
-        ZoomBorder.MouseWheelMode = _preferences.MouseWheelMode;
-        Topmost = _preferences.AlwaysOnTop;
+        _preferences = saved;
+        switch (name)
+        {
+            case nameof(UserPreferences.ViewMode): _viewModel.ViewMode = saved.ViewMode; break;
+            case nameof(UserPreferences.AnimationMode):
+                _viewModel.SetAnimationMode(saved.AnimationMode);
+                ZoomBorder.UseAnimations = UseAnyAnimations;
+                break;
+            case nameof(UserPreferences.ChromeMode): _viewModel.SetChromeModeFromSettings(saved.ChromeMode); break;
+            case nameof(UserPreferences.ImageCacheMode): _viewModel.SetImageCacheMode(saved.ImageCacheMode); break;
+            case nameof(UserPreferences.RawDecodeMode): _viewModel.SetRawDecodeMode(saved.RawDecodeMode); break;
+            case nameof(UserPreferences.SlideshowIntervalSeconds): _viewModel.SlideshowInterval = saved.SlideshowIntervalSeconds; break;
+            case nameof(UserPreferences.MouseWheelMode): ZoomBorder.MouseWheelMode = saved.MouseWheelMode; break;
+            case nameof(UserPreferences.AlwaysOnTop): Topmost = saved.AlwaysOnTop; break;
+        }
     }
 
     private static void ExecuteIfPossible(ICommand command)

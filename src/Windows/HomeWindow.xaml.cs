@@ -39,7 +39,9 @@ public partial class HomeWindow : Window
             autoStartSlideshow: args.StartSlideshow,
             startFullscreen: args.StartFullscreen,
             forceWindowed: App.ForceWindowedMode ? true : null));
-        _recentFilesService.Add(file, isArchive);
+        // The viewer adds an image to the recent files itself when it loads; an archive is added here.
+        if (isArchive)
+            _recentFilesService.Add(file, isArchive: true);
     }
 
     /// <summary>
