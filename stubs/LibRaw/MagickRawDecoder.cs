@@ -55,6 +55,8 @@ internal static class MagickRawDecoder
             Defines = new DngReadDefines { UseCameraWhiteBalance = useCameraWb },
         };
         var image = new MagickImage(data, settings);
+        // Magick leaves the camera's flip as an orientation tag; LibRaw's memory image is already upright.
+        image.AutoOrient();
         if (halfSize)
             image.Scale(new MagickGeometry((image.Width + 1) / 2, (image.Height + 1) / 2) { IgnoreAspectRatio = true });
         return image;
