@@ -2,6 +2,10 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 
+// The services keep their files at the static AppPaths locations (settings, recent files, the
+// setup flag), so tests that touch them must not run at the same time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ember.Tests;
 
 internal static class TestSupport
