@@ -406,11 +406,12 @@ public partial class App : WpfApp
         {
             while (!ct.IsCancellationRequested)
             {
+                NamedPipeServerStream? server = null;
                 try
                 {
                     // MaxAllowedServerInstances lets a new instance listen while earlier
                     // connections are still being read on their own tasks.
-                    var server = new NamedPipeServerStream(
+                    server = new NamedPipeServerStream(
                         PipeName,
                         PipeDirection.In,
                         maxNumberOfServerInstances: NamedPipeServerStream.MaxAllowedServerInstances,
@@ -423,6 +424,9 @@ public partial class App : WpfApp
                 }
                 catch (OperationCanceledException)
                 {
+                    // A cancelled wait leaves the instance open and connectable; a later launch
+                    // could send its file into it and lose it, so it is closed here.
+                    server?.Dispose();
                     break;
                 }
                 catch

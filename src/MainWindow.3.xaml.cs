@@ -821,7 +821,10 @@ public partial class MainWindow : Window, IViewerWindow
     public void HandleIncomingFile(string filePath)
     {
         // Files forwarded close together, as from a multi-select Open in Explorer, are gathered
-        // into one list.
+        // into one list. They arrive only in the first second after start, from the same selection
+        // as the file this viewer opened, so that file leads the list and later batches add to it.
+        if (_incomingFiles.Count == 0 && !_isArchiveStartup)
+            _incomingFiles.Add(_launchRequest.FilePath);
         _incomingFiles.Add(filePath);
         _batchTimer.Stop();
         _batchTimer.Start();
@@ -837,8 +840,7 @@ public partial class MainWindow : Window, IViewerWindow
     private void OnBatchTimerTick(object? sender, EventArgs e)
     {
         _batchTimer.Stop();
-        var files = _incomingFiles.ToArray();
-        _incomingFiles.Clear();
+        var files = _incomingFiles.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         if (files.Length > 1)
         {
             HandleMultiFileArgs(files);

@@ -232,6 +232,10 @@ namespace Ember
                 Dispatcher.BeginInvoke(new Func<Task>(async () =>
                 {
                     await _viewModel.LoadArchive(_archivePath);
+                    // A viewer closed or sent home while the archive opened must not hide the home
+                    // window again.
+                    if (_isClosing)
+                        return;
                     if (_viewModel.IsArchiveMode)
                     {
                         if (WindowChrome.Opacity < 1)

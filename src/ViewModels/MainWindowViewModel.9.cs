@@ -326,6 +326,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         // Cancel pending content loads first so ApplyLoadedMetadataToImageInfo
         // and similar continuations can't fire after we've torn down state.
         Interlocked.Increment(ref _pendingFolderLoadVersion);
+        CancelPendingArchiveLoad();
 
         // ReleaseImageResources already cancels the load sources; they are cancelled again here
         // and then disposed.

@@ -39,9 +39,7 @@ public partial class HomeWindow : Window
             autoStartSlideshow: args.StartSlideshow,
             startFullscreen: args.StartFullscreen,
             forceWindowed: App.ForceWindowedMode ? true : null));
-        // The viewer adds an image to the recent files itself when it loads; an archive is added here.
-        if (isArchive)
-            _recentFilesService.Add(file, isArchive: true);
+        // The viewer adds the image or archive to the recent files itself once it has opened.
     }
 
     /// <summary>
