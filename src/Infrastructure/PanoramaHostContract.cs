@@ -56,6 +56,7 @@ internal static class PanoramaHostContract
         internal const string Delete = "delete";
         internal const string DeletePermanent = "deletePermanent";
         internal const string OpenContextMenu = "openContextMenu";
+        internal const string OpenFlat = "openFlat";
     }
 
     /// <summary>
