@@ -15,6 +15,9 @@ public static class FileOperationApiWrapper
     private const ushort FofNoConfirmation = 0x0010;
     private const ushort FofAllowUndo = 0x0040;
     private const ushort FofNoErrorUi = 0x0400;
+    // Asks first when the file cannot be recycled (too large, no recycle bin on the drive), so a
+    // recycle never turns into a silent permanent delete that undo cannot bring back.
+    private const ushort FofWantNukeWarning = 0x4000;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct ShFileOpStruct
@@ -38,7 +41,7 @@ public static class FileOperationApiWrapper
     /// 0 on success, -1 if the call threw, else the SHFileOperation result code.
     /// </summary>
     public static int MoveToRecycleBinEx(string filePath)
-        => Delete(filePath, FofAllowUndo | FofNoConfirmation | FofNoErrorUi | FofSilent);
+        => Delete(filePath, FofAllowUndo | FofNoConfirmation | FofWantNukeWarning | FofNoErrorUi | FofSilent);
 
     public static bool PermanentDelete(string filePath)
         => Delete(filePath, FofNoConfirmation | FofNoErrorUi | FofSilent) == 0;
