@@ -170,12 +170,19 @@ public static partial class ImageLoadService
                 if (!dir.ContainsTag(TagDngDefaultCropSize))
                     continue;
 
-                var rationalArray = dir.GetRationalArray(TagDngDefaultCropSize);
-                if (rationalArray is not { Length: >= 2 })
+                // The DNG specification allows SHORT, LONG or RATIONAL values here.
+                var cropSize = dir.GetObject(TagDngDefaultCropSize) switch
+                {
+                    MetadataExtractor.Rational[] rationals => rationals.Select(r => r.ToDouble()).ToArray(),
+                    ushort[] shorts => shorts.Select(v => (double)v).ToArray(),
+                    uint[] longs => longs.Select(v => (double)v).ToArray(),
+                    _ => null
+                };
+                if (cropSize is not { Length: >= 2 })
                     continue;
 
-                width = (int)rationalArray[0].ToDouble();
-                height = (int)rationalArray[1].ToDouble();
+                width = (int)cropSize[0];
+                height = (int)cropSize[1];
                 if (width > 0 && height > 0)
                     return true;
             }

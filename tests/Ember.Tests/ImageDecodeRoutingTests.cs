@@ -63,6 +63,23 @@ public class ImageDecodeRoutingTests
         }
     }
 
+    [Fact]
+    public void RawCropSizeIsReadWhenStoredAsShorts()
+    {
+        // IFD0 points to an Exif sub-IFD whose DefaultCropSize (0xC620) is SHORT 4000, 3000.
+        var path = Path.Combine(TestSupport.NewTempDir(), "crop.dng");
+        var w = new BinaryWriter(File.Create(path));
+        w.Write("II*\0"u8); w.Write(8);
+        w.Write((short)1); w.Write(unchecked((short)0x8769)); w.Write((short)4); w.Write(1); w.Write(26); w.Write(0);
+        w.Write((short)1); w.Write(unchecked((short)0xC620)); w.Write((short)3); w.Write(2); w.Write((short)4000); w.Write((short)3000); w.Write(0);
+        w.Dispose();
+
+        var read = typeof(ImageLoadService).GetMethod("TryReadIntendedRawFrameSize", BindingFlags.NonPublic | BindingFlags.Static)!;
+        object?[] args = [path, 0, 0];
+        Assert.True((bool)read.Invoke(null, args)!);
+        Assert.Equal((4000, 3000), ((int)args[1]!, (int)args[2]!));
+    }
+
     [Theory]
     [InlineData(2, 6, 7)]
     [InlineData(6, 2, 5)]
