@@ -455,6 +455,11 @@ public static partial class ImageLoadService
     {
         try
         {
+            // CMYK without an embedded profile has four bands too; it is converted first so K is
+            // not read as alpha.
+            if (image.Interpretation == NetVips.Enums.Interpretation.Cmyk)
+                image = image.Colourspace(NetVips.Enums.Interpretation.Srgb);
+
             // 16-bit integer sources are normalised to 8-bit.
             if (image.Format != NetVips.Enums.BandFormat.Uchar)
             {
