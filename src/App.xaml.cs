@@ -416,7 +416,9 @@ public partial class App : WpfApp
                         PipeDirection.In,
                         maxNumberOfServerInstances: NamedPipeServerStream.MaxAllowedServerInstances,
                         PipeTransmissionMode.Byte,
-                        PipeOptions.CurrentUserOnly);
+                        // Asynchronous lets the token end WaitForConnectionAsync; without it the
+                        // wait blocks and goes on after cancellation.
+                        PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
 
                     await server.WaitForConnectionAsync(ct);
                     // This is not awaited, so the loop goes straight back to listening.

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Windows;
 using Ember.Models;
 using Velopack;
@@ -53,17 +54,29 @@ public sealed class AppUpdateService
 
     /// <summary>
     /// Hands a downloaded update to Velopack's updater, which waits for this process to exit and
-    /// then installs it without a window or a restart.
+    /// then installs it without a window or a restart. The updater stops every process of the
+    /// install, so only the last Ember process to exit hands it on.
     /// </summary>
     public void TryScheduleSilentApplyOnExit()
     {
         try
         {
+            var path = Environment.ProcessPath;
+            if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path)).Any(p =>
+                    p.Id != Environment.ProcessId && string.Equals(TryGetPath(p), path, StringComparison.OrdinalIgnoreCase)))
+                return;
+
             var manager = CreateManager();
             if (manager?.UpdatePendingRestart is { } pending)
                 manager.WaitExitThenApplyUpdates(pending, silent: true, restart: false);
         }
         catch { }
+    }
+
+    private static string? TryGetPath(Process process)
+    {
+        try { return process.MainModule?.FileName; }
+        catch { return null; }
     }
 
     public async Task<string> CheckNowAsync()
