@@ -1,5 +1,8 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Ember.Models;
+using ImageMagick;
 
 namespace Ember.Infrastructure;
 
@@ -63,6 +66,38 @@ internal static class PanoramaHostContract
     /// Virtual host the window maps to the image's folder; the page loads the image from it.
     /// </summary>
     internal const string ImageHostName = "ember-image.local";
+
+    /// <summary>
+    /// The page's image element cannot decode TIFF, so a TIFF panorama is shown from a JPEG copy
+    /// written once to the cache folder; any other file is served as it is. A copy that cannot be
+    /// written leaves the original, which the page then reports as not loaded.
+    /// </summary>
+    internal static string GetPageImagePath(string filePath)
+    {
+        var extension = Path.GetExtension(filePath);
+        if (!extension.Equals(".tif", StringComparison.OrdinalIgnoreCase) && !extension.Equals(".tiff", StringComparison.OrdinalIgnoreCase))
+            return filePath;
+
+        try
+        {
+            var file = new FileInfo(filePath);
+            var hash = SHA256.HashData(Encoding.UTF8.GetBytes($"{file.FullName.ToLowerInvariant()}|{file.Length}|{file.LastWriteTimeUtc.Ticks}"));
+            var pagePath = Path.Combine(AppPaths.CacheRoot, "panorama", Convert.ToHexString(hash, 0, 16).ToLowerInvariant() + ".jpg");
+            if (!File.Exists(pagePath))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(pagePath)!);
+                var tempPath = pagePath + ".tmp";
+                using (var image = new MagickImage(file))
+                    image.Write(tempPath, MagickFormat.Jpeg);
+                File.Move(tempPath, pagePath, overwrite: true);
+            }
+            return pagePath;
+        }
+        catch
+        {
+            return filePath;
+        }
+    }
 
     /// <summary>
     /// camelCase on the wire, both ways; the page reads and writes the same property names.

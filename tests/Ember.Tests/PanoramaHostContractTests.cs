@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Ember.Infrastructure;
 using Ember.Models;
+using ImageMagick;
 using Xunit;
 
 namespace Ember.Tests;
@@ -64,5 +65,19 @@ public class PanoramaHostContractTests
 
         Assert.Null(PanoramaHostContract.ParseMessage("\"host-ready\""));
         Assert.Null(PanoramaHostContract.ParseMessage("not json"));
+    }
+
+    [Fact]
+    public void TiffPanoramaReachesThePageAsAJpegCopyAndOtherFilesAsThemselves()
+    {
+        var tiff = Path.Combine(TestSupport.NewTempDir(), "pano.tif");
+        using (var image = new MagickImage(MagickColors.SkyBlue, 400, 200)) image.Write(tiff);
+
+        var page = PanoramaHostContract.GetPageImagePath(tiff);
+
+        Assert.StartsWith(AppPaths.CacheRoot, page);
+        Assert.Equal((MagickFormat.Jpeg, 400u), (new MagickImageInfo(page).Format, new MagickImageInfo(page).Width));
+        Assert.Equal(page, PanoramaHostContract.GetPageImagePath(tiff));
+        Assert.Equal("pano.jpg", PanoramaHostContract.GetPageImagePath("pano.jpg"));
     }
 }
