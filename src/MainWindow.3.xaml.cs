@@ -916,6 +916,7 @@ public partial class MainWindow : Window, IViewerWindow
         if (command.CanExecute(null))
             command.Execute(null);
     }
+            case nameof(UserPreferences.DefaultSortOrder): _viewModel.SetDefaultSortOrder(saved.DefaultSortOrder); break;
 
     // --- XAML handlers ---
 

@@ -18,6 +18,7 @@ public static class FileOperationApiWrapper
     // Asks first when the file cannot be recycled (too large, no recycle bin on the drive), so a
     // recycle never turns into a silent permanent delete that undo cannot bring back.
     private const ushort FofWantNukeWarning = 0x4000;
+    private const int ErrorCancelled = 1223;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct ShFileOpStruct
@@ -38,7 +39,8 @@ public static class FileOperationApiWrapper
     public static bool MoveToRecycleBin(string filePath) => MoveToRecycleBinEx(filePath) == 0;
 
     /// <summary>
-    /// 0 on success, -1 if the call threw, else the SHFileOperation result code.
+    /// 0 on success, -1 if the call threw, 1223 (ERROR_CANCELLED) if the user declined, else the
+    /// SHFileOperation result code.
     /// </summary>
     public static int MoveToRecycleBinEx(string filePath)
         => Delete(filePath, FofAllowUndo | FofNoConfirmation | FofWantNukeWarning | FofNoErrorUi | FofSilent);
@@ -57,7 +59,9 @@ public static class FileOperationApiWrapper
                 From = Path.GetFullPath(filePath) + '\0',
                 Flags = flags
             };
-            return SHFileOperation(ref fileOp);
+            var result = SHFileOperation(ref fileOp);
+            // A declined prompt can still return 0; only the aborted flag tells it apart.
+            return result == 0 && fileOp.AnyOperationsAborted ? ErrorCancelled : result;
         }
         catch
         {

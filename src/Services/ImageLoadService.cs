@@ -924,7 +924,8 @@ public static partial class ImageLoadService
     }
 
     /// <summary>Record a full-RAW decode's diagnostics: rendering mode, sensor size, whether a
-    /// camera preview is also available for that file.</summary>
+    /// camera preview is also available for that file. A per-file toggle or pin to FullDecode
+    /// keeps the preview reachable; only the configured FullDecode mode never reads it.</summary>
     static void CaptureFullRawRenderInfo(string filePath, int sensorWidth, int sensorHeight)
     {
         PendingRawRenderInfo.Value = new RawRenderInfo
@@ -933,7 +934,7 @@ public static partial class ImageLoadService
             SensorWidth = Math.Max(sensorWidth, 0),
             SensorHeight = Math.Max(sensorHeight, 0),
             FullRawAvailable = true,
-            CameraPreviewAvailable = GetEffectiveRawDecodeMode(filePath) != RawDecodeMode.FullDecode
+            CameraPreviewAvailable = RawDecodeMode != RawDecodeMode.FullDecode
         };
     }
 

@@ -212,6 +212,15 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             PreloadAdjacentImages();
     }
 
+    public void SetDefaultSortOrder(ImageSortOrder order)
+    {
+        _preferences.DefaultSortOrder = order;
+        // SetSortOrder flips the direction of the order already in use, and re-sorting needs an
+        // image to show.
+        if (order != _sortOrder && _hasValidImage)
+            SetSortOrder(order);
+    }
+
     public void SetRawDecodeMode(RawDecodeMode mode)
     {
         _preferences.RawDecodeMode = mode;
