@@ -74,6 +74,7 @@ public partial class MainWindow : Window, IViewerWindow
     private RotateTransform? _rootRotate;
     private Effect? _mainImageDefaultEffect;
     private bool _exifPanelShown;
+    private bool _autoStartSlideshowPending;
 
     private readonly ViewerSlidePanelController _exifPanelController;
     private readonly ViewerCursorAutoHideController _cursorAutoHideController;
@@ -133,6 +134,9 @@ public partial class MainWindow : Window, IViewerWindow
         _lastViewMode = _viewModel.ViewMode;
         DataContext = _viewModel;
         InitializeComponent();
+        // An archive viewer stays unseen until the archive opens in it (OnLoaded).
+        if (_isArchiveStartup)
+            WindowChrome.Opacity = 0;
         _contextMenu = (ContextMenu)Resources["ViewerContextMenu"];
 
         _batchTimer = CreateTimer(300, OnBatchTimerTick);
@@ -349,6 +353,14 @@ public partial class MainWindow : Window, IViewerWindow
             case nameof(MainWindowViewModel.EffectiveChromeMode):
                 SetChromeVisible(_viewModel.EffectiveChromeMode != ChromeMode.ManualReveal);
                 _chromeAutoHideController.RestartIfNeeded();
+                break;
+            case nameof(MainWindowViewModel.CanStartSlideshow):
+                // A --slideshow start that found one image runs once the list holds more.
+                if (_autoStartSlideshowPending && _viewModel.CanStartSlideshow)
+                {
+                    _autoStartSlideshowPending = false;
+                    _viewModel.ToggleSlideshowCommand.Execute(null);
+                }
                 break;
         }
     }
@@ -904,6 +916,7 @@ public partial class MainWindow : Window, IViewerWindow
                 break;
             case nameof(UserPreferences.ChromeMode): _viewModel.SetChromeModeFromSettings(saved.ChromeMode); break;
             case nameof(UserPreferences.ImageCacheMode): _viewModel.SetImageCacheMode(saved.ImageCacheMode); break;
+            case nameof(UserPreferences.DefaultSortOrder): _viewModel.SetDefaultSortOrder(saved.DefaultSortOrder); break;
             case nameof(UserPreferences.RawDecodeMode): _viewModel.SetRawDecodeMode(saved.RawDecodeMode); break;
             case nameof(UserPreferences.SlideshowIntervalSeconds): _viewModel.SlideshowInterval = saved.SlideshowIntervalSeconds; break;
             case nameof(UserPreferences.MouseWheelMode): ZoomBorder.MouseWheelMode = saved.MouseWheelMode; break;
@@ -916,7 +929,6 @@ public partial class MainWindow : Window, IViewerWindow
         if (command.CanExecute(null))
             command.Execute(null);
     }
-            case nameof(UserPreferences.DefaultSortOrder): _viewModel.SetDefaultSortOrder(saved.DefaultSortOrder); break;
 
     // --- XAML handlers ---
 

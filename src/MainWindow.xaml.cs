@@ -203,8 +203,11 @@ namespace Ember
             ZoomBorder.RenderTransformOrigin = new Point(0.5, 0.5);
 
             if (_launchedFromHome)
-            {
                 ApplyWindowActiveState(IsActive);
+            else
+                SetDynamicWindowSize();
+            if (_launchedFromHome || WindowState == WindowState.Normal)
+            {
                 // The top bar aware margin waits for Loaded priority so TopBar.ActualHeight has
                 // been measured.
                 Dispatcher.BeginInvoke(new Action(() =>
@@ -214,10 +217,6 @@ namespace Ember
                         TopBar.ActualHeight, TopBar.MinHeight);
                     UpdateWindowClip();
                 }), DispatcherPriority.Loaded);
-            }
-            else
-            {
-                SetDynamicWindowSize();
             }
             RefreshPreviewTarget(false);
 
@@ -283,8 +282,8 @@ namespace Ember
 
             if (_launchRequest.AutoStartSlideshow || _launchRequest.OverrideSlideshowInterval.HasValue)
             {
-                // Slideshow options run after the initial load starts; auto start is skipped when
-                // the view model reports it cannot start.
+                // Slideshow options run after the initial load starts; an auto start the view
+                // model cannot run yet waits until the list holds more than one image.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     if (_launchRequest.OverrideSlideshowInterval.HasValue)
@@ -292,6 +291,8 @@ namespace Ember
 
                     if (_launchRequest.AutoStartSlideshow && _viewModel.CanStartSlideshow)
                         _viewModel.ToggleSlideshowCommand.Execute(null);
+                    else
+                        _autoStartSlideshowPending = _launchRequest.AutoStartSlideshow;
                 }), DispatcherPriority.Background);
             }
         }
