@@ -74,8 +74,7 @@ internal static class PanoramaHostContract
     /// </summary>
     internal static string GetPageImagePath(string filePath)
     {
-        var extension = Path.GetExtension(filePath);
-        if (!extension.Equals(".tif", StringComparison.OrdinalIgnoreCase) && !extension.Equals(".tiff", StringComparison.OrdinalIgnoreCase))
+        if (Path.GetExtension(filePath).ToLowerInvariant() is not ".tif" and not ".tiff")
             return filePath;
 
         try
