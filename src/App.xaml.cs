@@ -117,8 +117,8 @@ public partial class App : WpfApp
                 _instanceMutex.Dispose();
                 _instanceMutex = null;
 
-                // This holds the paths that could not be delivered. It is empty when every
-                // existing file was sent, or when no argument named an existing file.
+                // This holds the paths that could not be delivered, and any folder. It is empty
+                // when every existing file was sent, or when no argument named an existing path.
                 if (forwardedFiles.Length == 0)
                 {
                     // All files were successfully sent to the existing instance.
@@ -126,13 +126,13 @@ public partial class App : WpfApp
                     return;
                 }
 
-                // Pipe was unavailable for the remaining files — fall through so this
-                // instance takes ownership and loads them itself.
+                // Pipe was unavailable for the remaining files, or a folder was named — fall
+                // through so this instance takes ownership and loads them itself.
                 args = forwardedFiles;
                 cliArgs = CommandLineParser.Parse(args);
                 // This process never owns the mutex, so it starts no pipe server and no batch
                 // timer, and later launches cannot forward into it.
-                fileToOpen = args[0];
+                fileToOpen = cliArgs.FolderPath ?? args[0];
             }
         }
 
@@ -354,7 +354,14 @@ public partial class App : WpfApp
 
         foreach (var arg in args)
         {
-            // Folders and missing paths are skipped and are not counted as undelivered.
+            // The running instance takes only files, so a folder is counted as undelivered and
+            // this instance opens it. Missing paths are skipped.
+            if (Directory.Exists(arg))
+            {
+                unforwarded.Add(Path.GetFullPath(arg));
+                continue;
+            }
+
             if (!File.Exists(arg))
                 continue;
 
@@ -433,7 +440,9 @@ public partial class App : WpfApp
                 }
                 catch
                 {
-                    // Failures other than cancellation wait 500 ms before listening again.
+                    // Failures other than cancellation close the instance too, then wait 500 ms
+                    // before listening again.
+                    server?.Dispose();
                     try { await Task.Delay(500, ct); } catch (OperationCanceledException) { break; }
                 }
             }

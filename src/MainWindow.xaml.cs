@@ -893,8 +893,10 @@ namespace Ember
             }
             finally
             {
-                // The spinner is cleared on every exit, including cancellation and failure.
-                SetTileSpinner(false);
+                // The spinner is cleared on every exit, including cancellation and failure, unless
+                // a newer refresh has replaced this one; that refresh clears it when it ends.
+                if (_tileRenderCts == null || _tileRenderCts.Token == renderToken)
+                    SetTileSpinner(false);
             }
         }
     }

@@ -326,16 +326,26 @@ namespace Ember.Controls
             RefreshChildScalingMode();
             UpdateCacheScale(CurrentTransformZoom);
 
+            // A later child comes through here again, so each handler is removed before it is
+            // added and runs once per event.
+            this.MouseWheel -= OnMouseWheel;
             this.MouseWheel += OnMouseWheel;
+            this.PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
             this.PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
+            this.MouseLeftButtonDown -= OnMouseLeftButtonDown;
             this.MouseLeftButtonDown += OnMouseLeftButtonDown;
+            this.MouseLeftButtonUp -= OnMouseLeftButtonUp;
             this.MouseLeftButtonUp += OnMouseLeftButtonUp;
+            this.MouseMove -= OnMouseMove;
             this.MouseMove += OnMouseMove;
 
             // Touch/Pinch support
             this.IsManipulationEnabled = true;
+            this.ManipulationStarted -= OnManipulationStarted;
             this.ManipulationStarted += OnManipulationStarted;
+            this.ManipulationDelta -= OnManipulationDelta;
             this.ManipulationDelta += OnManipulationDelta;
+            this.ManipulationCompleted -= OnManipulationCompleted;
             this.ManipulationCompleted += OnManipulationCompleted;
             
             // Default to Arrow, switch to Hand when zoomed

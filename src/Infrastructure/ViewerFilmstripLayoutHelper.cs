@@ -163,12 +163,12 @@ internal static class ViewerFilmstripLayoutHelper
         }
 
         var center = (visibleRange.Start + visibleRange.End) / 2;
-        // This is the full span, so the loop walks span + 8 offsets each side; visible 10..16
-        // gives centre 13 and offsets 0..14.
-        var spanHalf = visibleRange.End - visibleRange.Start;
-        for (var offset = 0; offset <= spanHalf + DefaultVisibleRangeWidth + 2; offset++)
+        // This is the larger half of the band, and the lower side stops at its start, so the loop
+        // walks the visible band only; visible 10..16 gives centre 13 and offsets 0..3.
+        var spanHalf = visibleRange.End - center;
+        for (var offset = 0; offset <= spanHalf; offset++)
         {
-            AddIndex(center - offset);
+            AddIndex(Math.Max(visibleRange.Start, center - offset));
             AddIndex(center + offset);
         }
 

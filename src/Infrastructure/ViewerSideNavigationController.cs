@@ -147,8 +147,11 @@ public sealed class ViewerSideNavigationController
         // made stale.
         var animationGeneration = NextAnimationGeneration(element);
         // Clearing the running animations lets the plain Opacity and X values set below take
-        // effect.
+        // effect. Each value is first kept where the animation has it, so a fade or slide that
+        // starts from it does not start from the older base value.
+        var currentOpacity = element.Opacity;
         element.BeginAnimation(UIElement.OpacityProperty, null);
+        element.Opacity = currentOpacity;
         // The host stops taking clicks as soon as a hide begins, not when the fade finishes.
         element.IsHitTestVisible = visible;
 
@@ -163,7 +166,9 @@ public sealed class ViewerSideNavigationController
             element.RenderTransform = translate;
         }
 
+        var currentX = translate.X;
         translate.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, null);
+        translate.X = currentX;
         // A hidden element sits 12 DIP toward its own edge: negative on the left, positive on the
         // right.
         var hiddenOffset = isLeft ? -HiddenOffsetDip : HiddenOffsetDip;

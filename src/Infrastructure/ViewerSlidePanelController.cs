@@ -19,6 +19,7 @@ public sealed class ViewerSlidePanelController
     private readonly Func<double> _hiddenOffsetProvider;
     private readonly bool _collapseWhenHidden;
     private readonly bool _fadeOpacity;
+    private bool _visible;
 
     public ViewerSlidePanelController(
         FrameworkElement panel,
@@ -41,12 +42,14 @@ public sealed class ViewerSlidePanelController
     }
 
     /// <summary>
-    /// Called after a layout change. It only moves a panel that is parked at a positive offset.
+    /// Called after a layout change. It only moves a hidden panel that is parked at a positive
+    /// offset; the hide animation that holds the old offset is cleared so the new one shows.
     /// </summary>
     public void UpdateHiddenOffset()
     {
-        if (_translate.X > 0)
+        if (_translate.X > 0 && !_visible)
         {
+            _translate.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, null);
             _translate.X = _hiddenOffsetProvider();
         }
     }
@@ -56,10 +59,21 @@ public sealed class ViewerSlidePanelController
         // Read once per call, so the offset captured at hide time is the one the completion
         // handler uses.
         var hiddenX = _hiddenOffsetProvider();
+        _visible = visible;
 
         // Running animations are cleared so the base values set here are not masked by them.
+        // The values they hold become the base values first, so a hide slides and fades from
+        // where the panel is rather than from an older base value.
+        var currentOpacity = _panel.Opacity;
+        var currentX = _translate.X;
         _panel.BeginAnimation(UIElement.OpacityProperty, null);
         _translate.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, null);
+        if (_fadeOpacity)
+        {
+            _panel.Opacity = currentOpacity;
+        }
+
+        _translate.X = currentX;
 
         if (!animate)
         {
