@@ -273,7 +273,7 @@ public static class LargeImageProxyCacheService
                     using var image = Image.Tiffload(sourcePath, unlimited: true, access: Access.Sequential);
                     using var displayReady = ToDisplayReadySrgb(image);
                     using var constrained = ConstrainToMemoryBudget(displayReady);
-                    WriteTiledPyramid(constrained, tempPath, sourcePath, phaseStart: 0);
+                    WriteTiledPyramid(constrained, tempPath, sourcePath, phaseStart: 0, token);
                 }
                 else
                 {
@@ -291,7 +291,7 @@ public static class LargeImageProxyCacheService
                     using var displayReady = ApplyIccToSrgb(tagged, plane.IccProfile);
                     using var constrained = ConstrainToMemoryBudget(displayReady);
                     WriteTiledPyramid(constrained, tempPath, sourcePath,
-                        phaseStart: ReadPhaseShare);
+                        phaseStart: ReadPhaseShare, token);
                 }
 
                 try
@@ -322,9 +322,10 @@ public static class LargeImageProxyCacheService
             if (succeeded)
                 ProxyReady?.Invoke(sourcePath, proxyPath);
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException || token.IsCancellationRequested)
         {
-            // Switched away mid-transcode; partial temp files already cleaned up.
+            // Switched away mid-transcode (a cancelled save ends in a VIPS error); partial temp
+            // files already cleaned up.
         }
         catch (Exception ex)
         {
@@ -383,15 +384,17 @@ public static class LargeImageProxyCacheService
         }
     }
 
-    private static void WriteTiledPyramid(NetVips.Image image, string destinationPath, string sourcePath, double phaseStart)
+    private static void WriteTiledPyramid(NetVips.Image image, string destinationPath, string sourcePath, double phaseStart,
+        CancellationToken token)
     {
         var span = 1.0 - phaseStart;
         try
         {
             // Reported progress maps VIPS' 0..100 onto phaseStart..1. With phaseStart 0.5, VIPS at
             // 50 reports 0.75. TIFF builds start at 0 because they have no separate read phase.
+            // The token stops the save itself once cancellation is requested.
             image.SetProgress(new Progress<int>(delta =>
-                ProxyBuildProgress?.Invoke(sourcePath, phaseStart + span * Math.Clamp(delta, 0, 100) / 100.0)));
+                ProxyBuildProgress?.Invoke(sourcePath, phaseStart + span * Math.Clamp(delta, 0, 100) / 100.0)), token);
         }
         catch
         {

@@ -51,8 +51,11 @@ public class SettingsService
             }
 
             // The file is read outside the lock, so two threads may parse at once. The last one to
-            // finish sets the cache.
-            var loadedPreferences = Load<UserPreferences>(PreferencesFile) ?? new UserPreferences();
+            // finish sets the cache. A file that exists but cannot be read or parsed throws here,
+            // so it is never cached as missing.
+            var loadedPreferences = (exists
+                ? JsonSerializer.Deserialize<UserPreferences>(File.ReadAllText(PreferencesFile), JsonOptions)
+                : null) ?? new UserPreferences();
             lock (PreferencesCacheLock)
             {
                 _cachedPreferences = ClonePreferences(loadedPreferences);
@@ -64,6 +67,13 @@ public class SettingsService
         }
         catch
         {
+            // The last preferences read or saved stand in for a file that is locked or torn, so
+            // a save that follows (SaveWindowBounds) does not write defaults over it.
+            lock (PreferencesCacheLock)
+            {
+                if (_cachedPreferences != null)
+                    return ClonePreferences(_cachedPreferences);
+            }
         }
 
         return new UserPreferences();

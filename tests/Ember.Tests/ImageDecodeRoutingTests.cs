@@ -64,6 +64,37 @@ public class ImageDecodeRoutingTests
     }
 
     [Fact]
+    public void CancelledProxyBuildStopsItsPyramidSave()
+    {
+        var path = TempPath(".tif");
+        using (var black = NetVips.Image.Black(20000, 20000, bands: 3))
+            black.Tiffsave(path, compression: NetVips.Enums.ForeignTiffCompression.Deflate, tile: true);
+        // The first progress report of the pyramid save cancels the build: the save stops, with
+        // neither a proxy nor a failure reported.
+        var outcomes = new List<string>();
+        Action<string, double> cancelOnProgress = (source, _) => { if (source == path) LargeImageProxyCacheService.CancelActiveBuild(TimeSpan.Zero); };
+        Action<string, string> ready = (source, _) => { if (source == path) outcomes.Add("ready"); };
+        Action<string, string> failed = (source, _) => { if (source == path) outcomes.Add("failed"); };
+        LargeImageProxyCacheService.ProxyBuildProgress += cancelOnProgress;
+        LargeImageProxyCacheService.ProxyReady += ready;
+        LargeImageProxyCacheService.ProxyBuildFailed += failed;
+        try
+        {
+            Assert.True(LargeImageProxyCacheService.TryStartBuild(path));
+            SpinWait.SpinUntil(() => !LargeImageProxyCacheService.IsBuildRunning, TimeSpan.FromMinutes(1));
+            Assert.Empty(outcomes);
+            Assert.Null(LargeImageProxyCacheService.TryGetFreshProxy(path));
+        }
+        finally
+        {
+            LargeImageProxyCacheService.ProxyBuildProgress -= cancelOnProgress;
+            LargeImageProxyCacheService.ProxyReady -= ready;
+            LargeImageProxyCacheService.ProxyBuildFailed -= failed;
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void RawCropSizeIsReadWhenStoredAsShorts()
     {
         // IFD0 points to an Exif sub-IFD whose DefaultCropSize (0xC620) is SHORT 4000, 3000.

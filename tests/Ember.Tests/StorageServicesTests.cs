@@ -56,6 +56,12 @@ public class StorageServicesTests
         Assert.Contains("\"slideshowIntervalSeconds\": 9", json);
         var loaded = settings.LoadPreferences();
         Assert.Equal((9, ChromeMode.Pinned, false, 800.0), (loaded.SlideshowIntervalSeconds, loaded.ChromeMode, loaded.ShowRecentFiles, loaded.WindowWidth));
+
+        // A torn file is not read as a missing one: the bounds go in beside the other settings.
+        File.WriteAllText(Infrastructure.AppPaths.UserPreferencesFile, "{ \"slideshowInterval");
+        settings.SaveWindowBounds(1, 2, 300, 400);
+        loaded = new SettingsService().LoadPreferences();
+        Assert.Equal((9, ChromeMode.Pinned, 300.0), (loaded.SlideshowIntervalSeconds, loaded.ChromeMode, loaded.WindowWidth));
     }
 
     [Fact]
