@@ -250,10 +250,10 @@ public static class ArchiveService
     /// <summary>Reads an entry stream, enforcing maxBytes if provided.</summary>
     private static byte[]? ReadEntryBytes(Stream stream, long declaredSize, long maxBytes)
     {
-        // The declared size is only a capacity hint; zero, negative or values above int.MaxValue
-        // fall back to a growable stream.
-        int capacity = declaredSize > 0 && declaredSize <= int.MaxValue
-            ? (int)declaredSize : 0;
+        // The declared size is only a capacity hint, and the archive may lie about it, so the
+        // hint is used up to 64 MiB; zero or negative falls back to a growable stream.
+        int capacity = declaredSize > 0
+            ? (int)Math.Min(declaredSize, 64L * 1024 * 1024) : 0;
         using var ms = capacity > 0 ? new MemoryStream(capacity) : new MemoryStream();
 
         var buffer = new byte[81920];

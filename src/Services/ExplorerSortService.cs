@@ -716,7 +716,7 @@ public static class ExplorerSortService
     }
 
     [ComImport]
-    [Guid("0e8faad6-f9e4-44b2-8b3b-3a4b7178e640")]
+    [Guid("1AC3D9F0-175C-11d1-95BE-00609797EA4F")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IPersistFolder2
     {

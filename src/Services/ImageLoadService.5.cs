@@ -192,7 +192,11 @@ public static partial class ImageLoadService
                 if (Math.Max(frameW, frameH) > maxWidth)
                 {
                     var scale = (double)maxWidth / Math.Max(frameW, frameH);
+                    var transformed = working;
                     working = working.Resize(scale);
+                    // The colour-transformed strip is replaced here, so it is released now.
+                    if (!ReferenceEquals(transformed, vipsImg))
+                        transformed.Dispose();
                     frameW = working.Width;
                     // Frame height is derived from the scale, not the strip, because the strip
                     // height after Resize is rounded as a whole.
@@ -453,23 +457,31 @@ public static partial class ImageLoadService
 
     private static BitmapSource VipsToBitmapSource(NetVips.Image image)
     {
+        // Each image made here is released at the end; the caller's image stays its own.
+        var stages = new List<NetVips.Image>();
+        NetVips.Image Stage(NetVips.Image next)
+        {
+            stages.Add(next);
+            return next;
+        }
+
         try
         {
             // CMYK without an embedded profile has four bands too; it is converted first so K is
             // not read as alpha.
             if (image.Interpretation == NetVips.Enums.Interpretation.Cmyk)
-                image = image.Colourspace(NetVips.Enums.Interpretation.Srgb);
+                image = Stage(image.Colourspace(NetVips.Enums.Interpretation.Srgb));
 
             // 16-bit integer sources are normalised to 8-bit.
             if (image.Format != NetVips.Enums.BandFormat.Uchar)
             {
                 if (image.Format == NetVips.Enums.BandFormat.Ushort)
                 {
-                    image = (image >> 8).Cast(NetVips.Enums.BandFormat.Uchar);
+                    image = Stage(Stage(image >> 8).Cast(NetVips.Enums.BandFormat.Uchar));
                 }
                 else
                 {
-                    image = image.Cast(NetVips.Enums.BandFormat.Uchar);
+                    image = Stage(image.Cast(NetVips.Enums.BandFormat.Uchar));
                 }
             }
 
@@ -482,15 +494,15 @@ public static partial class ImageLoadService
             if (bands == 1)
             {
                 // Greyscale sources: lift to 3-band RGB before the BGR swap.
-                image = image.Bandjoin(image, image);
+                image = Stage(image.Bandjoin(image, image));
                 bands = 3;
             }
             else if (bands == 2)
             {
                 // 2-band (grey + alpha): expand to RGBA.
-                var gChannel = image[0];
-                var aChannel = image[1];
-                image = gChannel.Bandjoin(gChannel, gChannel, aChannel);
+                var gChannel = Stage(image[0]);
+                var aChannel = Stage(image[1]);
+                image = Stage(gChannel.Bandjoin(gChannel, gChannel, aChannel));
                 bands = 4;
             }
 
@@ -517,6 +529,8 @@ public static partial class ImageLoadService
             // Invalidation drops libvips cache entries for this image once its pixels are copied
             // out.
             TryInvalidateVipsImage(image);
+            foreach (var stage in stages)
+                stage.Dispose();
         }
     }
 

@@ -307,7 +307,11 @@ public static partial class ImageLoadService
                 if (Math.Max(frameStripWidth, frameH) > maxWidth)
                 {
                     double scale = (double)maxWidth / Math.Max(frameStripWidth, frameH);
+                    var transformed = useImage;
                     useImage = useImage.Resize(scale);
+                    // The colour-converted strip is replaced here, so it is released now.
+                    if (!ReferenceEquals(transformed, image))
+                        transformed.Dispose();
                     frameStripWidth = useImage.Width;
                     frameH = (int)Math.Round(pageHeight * scale);
                 }

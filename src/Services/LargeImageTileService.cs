@@ -332,6 +332,9 @@ public sealed class LargeImageTileService : IDisposable
 
         lock (_tileCache)
         {
+            // A Reset or a new session since the decode began means these tiles belong to the old
+            // image. Keys do not name the source, so they are returned but not cached.
+            var sameSession = string.Equals(workingCopyPath, _workingCopyPath, StringComparison.Ordinal);
             foreach (var tile in missing)
             {
                 // Another decode, for example a prefetch running at the same time, may have
@@ -346,6 +349,10 @@ public sealed class LargeImageTileService : IDisposable
 
                 if (decoded.TryGetValue(tile.Key, out var bitmap))
                 {
+                    result[tile.Key] = bitmap;
+                    if (!sameSession)
+                        continue;
+
                     var entry = new CachedTile
                     {
                         Bitmap = bitmap,
@@ -354,7 +361,6 @@ public sealed class LargeImageTileService : IDisposable
                     };
                     _tileCache[tile.Key] = entry;
                     _cacheBytes += entry.SizeBytes;
-                    result[tile.Key] = bitmap;
                 }
             }
 

@@ -301,16 +301,19 @@ public static class PanoramaDetectionService
         }
 
         var found = ReadGpanoMetadataUncached(filePath, probe, out metadata);
+        // A file that could not be read is not cached as untagged, so the next check reads it again.
+        if (found is null)
+            return false;
 
         // At 512 entries the whole cache is emptied instead of evicting single entries, so the
         // next lookups all reread their files.
         if (GpanoCache.Count >= GpanoCacheCapacity) GpanoCache.Clear();
-        GpanoCache[filePath] = new GpanoCacheEntry(length, lastWriteUtc, found ? metadata : null);
+        GpanoCache[filePath] = new GpanoCacheEntry(length, lastWriteUtc, found == true ? metadata : null);
 
-        return found;
+        return found == true;
     }
 
-    private static bool ReadGpanoMetadataUncached(string filePath, ImageProbeInfo probe, out PanoramaMetadata? metadata)
+    private static bool? ReadGpanoMetadataUncached(string filePath, ImageProbeInfo probe, out PanoramaMetadata? metadata)
     {
         metadata = null;
 
@@ -328,7 +331,7 @@ public static class PanoramaDetectionService
         }
         catch
         {
-            return false;
+            return null;
         }
 
         if (!xmpText.Contains("GPano:", StringComparison.OrdinalIgnoreCase))

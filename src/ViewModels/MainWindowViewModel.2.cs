@@ -265,8 +265,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         _isShowingProxyPlaceholder = true;
         // The native size comes from the probe when known, not from the smaller placeholder.
-        _nativePixelWidth = _currentProbeInfo?.NativeWidth ?? embedded.PixelWidth;
-        _nativePixelHeight = _currentProbeInfo?.NativeHeight ?? embedded.PixelHeight;
+        _nativePixelWidth = _currentProbeInfo?.NativeWidth > 0 ? _currentProbeInfo.NativeWidth : embedded.PixelWidth;
+        _nativePixelHeight = _currentProbeInfo?.NativeHeight > 0 ? _currentProbeInfo.NativeHeight : embedded.PixelHeight;
         CurrentRasterLongestEdgePx = Math.Max(embedded.PixelWidth, embedded.PixelHeight);
         CurrentResolutionMode = RasterResolutionMode.Preview;
         _hasFullRes = false;
@@ -426,13 +426,13 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         {
             if (!string.Equals(_currentFilePath, originalPath, StringComparison.OrdinalIgnoreCase))
                 return;
+            HideProxyBuildSpinner();
             // A failure only triggers a reload when the placeholder is still showing; a normally
             // loaded image stays as is.
             if (!_isShowingProxyPlaceholder)
                 return;
 
             _isShowingProxyPlaceholder = false;
-            HideProxyBuildSpinner();
             ReloadCurrentImage();
         });
     }

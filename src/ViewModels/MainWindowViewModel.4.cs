@@ -308,9 +308,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
                 if (_currentImageInfo != null)
                 {
-                    _currentImageInfo.FileName = mtpDisplayName;
-                    _currentImageInfo.FilePath = mtpDisplayName;
-                    _currentImageInfo.Extension = Path.GetExtension(mtpDisplayName).ToUpperInvariant();
+                    // The info panel takes the full name; only the title is shortened.
+                    _currentImageInfo.FileName = _currentStatusName;
+                    _currentImageInfo.FilePath = _currentStatusName;
+                    _currentImageInfo.Extension = Path.GetExtension(_currentStatusName).ToUpperInvariant();
                     var info = _currentImageInfo;
                     // Going through null forces a change notification. Setting the same instance
                     // again would not raise one, since only its fields were edited.

@@ -344,9 +344,10 @@ namespace Ember.ViewModels
                 }
                 catch
                 {
-                    // The file is deleted only when extraction did not finish. After a successful
-                    // extract, a failure is rethrown as is.
-                    if (!extracted)
+                    // The file is deleted unless it was kept as the current source, including
+                    // after an extract that finished just before a cancellation. The failure is
+                    // rethrown as is.
+                    if (!string.Equals(_archiveCurrentTempPath, tempPath, StringComparison.Ordinal))
                         TryDeleteArchiveCurrentTempPath(tempPath);
                     throw;
                 }

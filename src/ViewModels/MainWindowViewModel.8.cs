@@ -322,14 +322,6 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             if (loadVersion != Volatile.Read(ref _pendingFolderLoadVersion))
                 return;
 
-            SaveFolderPosition();
-            EndFolderResumeSession();
-            ExitMtpMode();
-            if (_isArchiveMode)
-                ExitArchiveMode();
-            if (_isClipboardMode)
-                IsClipboardMode = false;
-
             // If Explorer answered first, use its order.
             if (completedFirst == explorerOrderedTask)
             {
@@ -342,6 +334,15 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 // running.
                 if (explorerFiles != null && explorerFiles.Count > 0)
                 {
+                    // The current mode is left only once the folder has images to show.
+                    SaveFolderPosition();
+                    EndFolderResumeSession();
+                    ExitMtpMode();
+                    if (_isArchiveMode)
+                        ExitArchiveMode();
+                    if (_isClipboardMode)
+                        IsClipboardMode = false;
+
                     folderLoadCompleted = true;
                     handoffToImageLoad = true;
                     folderScanCts.Cancel();
@@ -351,6 +352,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     _navigation.SetExplicitFiles(explorerFiles, explorerFiles[0], true, preFiltered: false);
                     InvalidatePreloadCache();
                     _sortOrder = ImageSortOrder.Folder;
+                    _sortDirection = SortDirection.Ascending;
                     OnPropertyChanged(nameof(SortOrder));
                     OnPropertyChanged(nameof(SortDirection));
                     BeginFolderResumeSession(droppedFolder, allowPrompt: true);
@@ -364,6 +366,14 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             var files = await folderFilesTask;
             if (loadVersion != Volatile.Read(ref _pendingFolderLoadVersion) || files.Count == 0)
                 return;
+
+            SaveFolderPosition();
+            EndFolderResumeSession();
+            ExitMtpMode();
+            if (_isArchiveMode)
+                ExitArchiveMode();
+            if (_isClipboardMode)
+                IsClipboardMode = false;
 
             folderLoadCompleted = true;
             handoffToImageLoad = true;
