@@ -64,7 +64,7 @@ namespace EmberOptimizer
         }
 
         /// <summary>
-        /// Checks that every page opens by name and that the controls each job uses were filled.
+        /// Checks that every page opens by name and that the controls each page uses were filled.
         /// Throws one exception listing every failure, joined by "; ", as CatalogChecks does.
         /// </summary>
         public List<string> RunUiSelfTest()
