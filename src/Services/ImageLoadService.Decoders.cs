@@ -555,12 +555,12 @@ public static partial class ImageLoadService
         {
             // This inverts the PQ curve on 8-bit codes, giving absolute luminance up to 10,000
             // nits. Code 0 gives 0 and code 255 gives 10,000.
-            double e = Math.Pow(i / 255d, 1d / 78.84375);
+            double e = Math.Pow(i / 255d, 1d / PQ_m2);
             double q = Math.Max(e - PQ_c1, 0d);
             double d = PQ_c2 - PQ_c3 * e;
             // The floor keeps the divisor positive so the power below stays finite.
             double l = Math.Max(d, 1e-10);
-            lut[i] = 10000d * Math.Pow(q / l, 1d / 0.1593017578125);
+            lut[i] = 10000d * Math.Pow(q / l, 1d / PQ_m1);
         }
 
         return lut;

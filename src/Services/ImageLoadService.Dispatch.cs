@@ -725,6 +725,6 @@ public static partial class ImageLoadService
     private static bool IsUsableRawDecode(BitmapSource bitmap)
     {
         // Reject implausibly small decodes so the next backend is tried.
-        return bitmap.PixelWidth >= 32 && bitmap.PixelHeight >= 32;
+        return bitmap.PixelWidth >= MinUsableRawDecodePx && bitmap.PixelHeight >= MinUsableRawDecodePx;
     }
 }

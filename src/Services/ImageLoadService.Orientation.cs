@@ -638,7 +638,7 @@ public static partial class ImageLoadService
         // The table after the 4-byte magic holds at most 1024 little-endian offsets, and only
         // whole 4-byte entries that fit in the bytes read are scanned. For example, 20 bytes read
         // gives (20 - 4) / 4 = 4 entries to check.
-        int maxOffsets = Math.Min((bytes.Length - 4) / 4, 1024);
+        int maxOffsets = Math.Min((bytes.Length - 4) / 4, DcxOffsetTableEntries);
         int validCount = 0;
         for (int i = 0; i < maxOffsets; i++)
         {

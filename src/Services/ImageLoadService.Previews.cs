@@ -486,7 +486,7 @@ public static partial class ImageLoadService
                 shellBitmap = null;
             }
 
-            if (shellBitmap != null && (Math.Max(shellBitmap.PixelWidth, shellBitmap.PixelHeight) >= 1024))
+            if (shellBitmap != null && (Math.Max(shellBitmap.PixelWidth, shellBitmap.PixelHeight) >= GoodInstantPreviewEdgePx))
             {
                 return shellBitmap;
             }
@@ -560,7 +560,7 @@ public static partial class ImageLoadService
 
         // Anything under 128 px on its longest edge is rejected as too small to be useful.
         var longest = Math.Max(preview.PixelWidth, preview.PixelHeight);
-        if (longest < 128)
+        if (longest < MinInstantPreviewEdgePx)
         {
             return false;
         }

@@ -75,7 +75,7 @@ namespace Ember.Services
                 var embeddedFingerprint = CreateBitmapGradientFingerprint(embeddedPreview, NikonDecodeComparisonSize, out var embeddedEnergy);
 
                 // Flat or out-of-focus previews do not provide stable structural evidence.
-                if (decodedEnergy < 6.0 || embeddedEnergy < 6.0)
+                if (decodedEnergy < NikonDecodeMinEdgeEnergy || embeddedEnergy < NikonDecodeMinEdgeEnergy)
                     return false;
 
                 var correlation = ComputeCorrelation(decodedFingerprint, embeddedFingerprint);

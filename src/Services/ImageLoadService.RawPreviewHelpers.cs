@@ -69,7 +69,7 @@ public static partial class ImageLoadService
         var largestSide = Math.Max(embedded.PixelWidth, embedded.PixelHeight);
         if (mode == RawDecodeMode.FastDecode)
         {
-            if (largestSide < 1024)
+            if (largestSide < MinEmbeddedPreviewLongEdgePx)
                 return null;
             return embedded;
         }
@@ -79,7 +79,7 @@ public static partial class ImageLoadService
         if (!TryProbeNativeSizeMagick(filePath, out var sensorW, out var sensorH) || sensorW <= 0 || sensorH <= 0)
             return embedded;
 
-        if (largestSide < Math.Max(sensorW, sensorH) * 0.5)
+        if (largestSide < Math.Max(sensorW, sensorH) * MinUnknownCameraPreviewCoverage)
             return null;
 
         return embedded;
@@ -703,7 +703,7 @@ public static partial class ImageLoadService
         => marker is >= 1 and <= 14;
 
     private static bool ShouldPreferEmbeddedNikonPreview(string filePath)
-        => TryGetNikonNefCompressionMarker(filePath, out var marker) && marker is 13 or 14;
+        => TryGetNikonNefCompressionMarker(filePath, out var marker) && marker is NikonNefCompressionHighEfficiency or NikonNefCompressionHighEfficiencyStar;
 
     private static (BitmapSource image, int width, int height) LoadPreviewRawFallbackFromBytes(
         string filePath, int maxWidth, IProgress<double>? progress = null)
