@@ -31,8 +31,8 @@ public static partial class ImageLoadService
     {
         // Sampling every 1/60th of the lines caps the cost of each noise call at about 60 samples.
         // Images under 60 px use stride 1.
-        int sp = Math.Max(1, height / 60);  // same stride used by existing check-border scans
-        int cs = Math.Max(1, width / 60);   // column stride, same logic
+        int rowStep = Math.Max(1, height / 60);
+        int colStep = Math.Max(1, width / 60);   // column stride, same logic
 
         // Max distance from image edge to even START a scan.
         // Checks across the full allowed border range with no artificial caps.
@@ -45,10 +45,10 @@ public static partial class ImageLoadService
         // at least 4 low-noise columns among itself and the next five sets the crop.
         for (int x = width - maxVertScan; x < width; x++)
         {
-            if (InterColumnNoise(pixels, width, height, 3, x, sp) >= 2.0) continue;
+            if (InterColumnNoise(pixels, width, height, 3, x, rowStep) >= 2.0) continue;
             int bc = 0;
             for (int y = x; y < Math.Min(x + 4 + 2, width); y++)
-                if (InterColumnNoise(pixels, width, height, 3, y, sp) < 2.0) bc++;
+                if (InterColumnNoise(pixels, width, height, 3, y, rowStep) < 2.0) bc++;
             if (bc >= 4) { crRight = x; break; }
         }
 
@@ -56,10 +56,10 @@ public static partial class ImageLoadService
         int crBottom = height;
         for (int y = height - maxHorScan; y < height; y++)
         {
-            if (InterRowNoise(pixels, width, height, 3, y, cs) >= 2.0) continue;
+            if (InterRowNoise(pixels, width, height, 3, y, colStep) >= 2.0) continue;
             int br = 0;
             for (int x = y; x < Math.Min(y + 4 + 2, height); x++)
-                if (InterRowNoise(pixels, width, height, 3, x, cs) < 2.0) br++;
+                if (InterRowNoise(pixels, width, height, 3, x, colStep) < 2.0) br++;
             if (br >= 4) { crBottom = y; break; }
         }
 
@@ -69,10 +69,10 @@ public static partial class ImageLoadService
         // one column past the first qualifying run.
         for (int x = maxVertScan; x >= 1; x--)
         {
-            if (InterColumnNoise(pixels, width, height, 3, x, sp) >= 2.0) continue;
+            if (InterColumnNoise(pixels, width, height, 3, x, rowStep) >= 2.0) continue;
             int bc = 0;
             for (int y = x; y >= Math.Max(x - 4 - 1, 1); y--)
-                if (InterColumnNoise(pixels, width, height, 3, y, sp) < 2.0) bc++;
+                if (InterColumnNoise(pixels, width, height, 3, y, rowStep) < 2.0) bc++;
             if (bc >= 4) { crLeft = x + 1; break; }
         }
 
@@ -80,10 +80,10 @@ public static partial class ImageLoadService
         int crTop = 0;
         for (int y = maxHorScan; y >= 1; y--)
         {
-            if (InterRowNoise(pixels, width, height, 3, y, cs) >= 2.0) continue;
+            if (InterRowNoise(pixels, width, height, 3, y, colStep) >= 2.0) continue;
             int br = 0;
             for (int x = y; x >= Math.Max(y - 4 - 1, 1); x--)
-                if (InterRowNoise(pixels, width, height, 3, x, cs) < 2.0) br++;
+                if (InterRowNoise(pixels, width, height, 3, x, colStep) < 2.0) br++;
             if (br >= 4) { crTop = y + 1; break; }
         }
 

@@ -65,8 +65,8 @@ public static partial class ImageLoadService
     {
         // TIFF page 0 tries libvips streaming, then ImageMagick, then WIC. Every other case tries
         // libvips, then WIC, then ImageMagick.
-        bool preferWic = ext is ".tif" or ".tiff";
-        if (preferWic && page == 0)
+        bool isTiff = ext is ".tif" or ".tiff";
+        if (isTiff && page == 0)
         {
             try
             {
@@ -626,10 +626,10 @@ public static partial class ImageLoadService
             var orient = ReadDisplayOrientation(filePath);
 
             // Prefer the embedded camera preview when one is suitable.
-            var embedded = TryLoadRawEmbeddedPreviewInsteadOfDecode(filePath, out var renderedFromCameraPreview);
+            var embedded = TryLoadRawEmbeddedPreviewInsteadOfDecode(filePath, out var cameraKnown);
             if (embedded != null)
             {
-                CaptureCameraPreviewRenderInfo(filePath, embedded.PixelWidth, embedded.PixelHeight, renderedFromCameraPreview);
+                CaptureCameraPreviewRenderInfo(filePath, embedded.PixelWidth, embedded.PixelHeight, cameraKnown);
                 return EnsureQuarterTurnExifOrientation(embedded, orient);
             }
 

@@ -302,13 +302,10 @@ public static partial class ImageLoadService
             // A usable embedded camera preview is returned before any full RAW decode is
             // attempted. The reported size comes from the camera preview info rather than the
             // embedded bitmap's size.
-            var embeddedBitmap = TryLoadRawEmbeddedPreviewInsteadOfDecode(filePath, out var embeddedIsJpeg);
+            var embeddedBitmap = TryLoadRawEmbeddedPreviewInsteadOfDecode(filePath, out var cameraKnown);
             if (embeddedBitmap != null)
             {
-                var fullWidth = embeddedBitmap.PixelWidth;
-                var fullHeight = embeddedBitmap.PixelHeight;
-
-                var embeddedRenderInfo = CaptureCameraPreviewRenderInfo(filePath, fullWidth, fullHeight, embeddedIsJpeg);
+                var embeddedRenderInfo = CaptureCameraPreviewRenderInfo(filePath, embeddedBitmap.PixelWidth, embeddedBitmap.PixelHeight, cameraKnown);
                 var embeddedTargetSize = ReportedCameraPreviewSize(filePath, embeddedRenderInfo);
                 var embeddedTargetWidth = embeddedTargetSize.Width;
                 var embeddedTargetHeight = embeddedTargetSize.Height;

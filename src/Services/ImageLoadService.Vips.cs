@@ -562,13 +562,13 @@ public static partial class ImageLoadService
             {
                 image.SwapRGB();
                 // The divisor of 2 tells the border check that this frame is half the sensor size.
-                var (halfFrameBitmap, halfBorderCropX, halfBorderCropY) = LibRawToBitmapSourceCropped(image, filePath, 2);
+                var (halfFrameBitmap, halfCroppedWidth, halfCroppedHeight) = LibRawToBitmapSourceCropped(image, filePath, 2);
                 var resized = ResizeBitmapToBounds(halfFrameBitmap, maxWidth);
                 progress?.Report(1.0);
                 return EnsureQuarterTurnExifOrientation(
                     resized,
-                    halfBorderCropX * 2,
-                    halfBorderCropY * 2,
+                    halfCroppedWidth * 2,
+                    halfCroppedHeight * 2,
                     displayOrientation
                 );
             }
@@ -588,10 +588,10 @@ public static partial class ImageLoadService
         using var imageFull = rawFull.MakeDcrawMemoryImage();
         progress?.Report(0.9);
         imageFull.SwapRGB();
-        var (fullFrameBitmap, borderCropX, borderCropY) = LibRawToBitmapSourceCropped(imageFull, filePath);
+        var (fullFrameBitmap, croppedWidth, croppedHeight) = LibRawToBitmapSourceCropped(imageFull, filePath);
         var resizedFull = ResizeBitmapToBounds(fullFrameBitmap, maxWidth);
         progress?.Report(1.0);
-        return EnsureQuarterTurnExifOrientation(resizedFull, borderCropX, borderCropY, displayOrientation);
+        return EnsureQuarterTurnExifOrientation(resizedFull, croppedWidth, croppedHeight, displayOrientation);
     }
 
     private static (BitmapSource bitmap, int originalWidth, int originalHeight) LibRawToBitmapSourceCropped(

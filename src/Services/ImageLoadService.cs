@@ -779,22 +779,22 @@ public static partial class ImageLoadService
     {
         // Zero or negative native sizes fall back to the bitmap's own size, so the result then
         // always reports Native.
-        var nativeLongestEdgePx = nativeWidth > 0 ? nativeWidth : bitmap.PixelWidth;
-        var nativeHeightReadback = nativeHeight > 0 ? nativeHeight : bitmap.PixelHeight;
+        var reportedNativeWidth = nativeWidth > 0 ? nativeWidth : bitmap.PixelWidth;
+        var reportedNativeHeight = nativeHeight > 0 ? nativeHeight : bitmap.PixelHeight;
         var bitmapLongestEdge = Math.Max(bitmap.PixelWidth, bitmap.PixelHeight);
-        var nativeLongestEdge = Math.Max(nativeLongestEdgePx, nativeHeightReadback);
+        var nativeLongestEdge = Math.Max(reportedNativeWidth, reportedNativeHeight);
         // Within 5% of the native long edge counts as native. Example: native 6000 px and a bitmap
         // of 5700 px or more reports Native even when the caller asked for a preview.
-        var isNative = bitmapLongestEdge >= nativeLongestEdge * 0.95
+        var resolutionMode = bitmapLongestEdge >= nativeLongestEdge * 0.95
             ? RasterResolutionMode.Native
             : defaultMode;
 
         return new RasterLoadResult(
             bitmap,
-            nativeLongestEdgePx,
-            nativeHeightReadback,
+            reportedNativeWidth,
+            reportedNativeHeight,
             bitmapLongestEdge,
-            isNative)
+            resolutionMode)
         {
             ColorPipelineDebugInfo = TakePendingColorPipelineDebugInfoCore(),
             RawRenderInfo = TakePendingRawRenderInfoCore()
