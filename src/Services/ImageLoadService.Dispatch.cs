@@ -587,10 +587,10 @@ public static partial class ImageLoadService
                 // ImageMagick is asked too, and the libvips image is disposed on both paths first.
                 if (image.Contains("n-pages") && (int)image.Get("n-pages") > 1)
                 {
-                    ((IDisposable)image).Dispose();
+                    image.Dispose();
                     return true;
                 }
-                ((IDisposable)image).Dispose();
+                image.Dispose();
                 var settings = new ImageMagick.MagickReadSettings { Format = ImageMagick.MagickFormat.Avif };
                 using var collection = new ImageMagick.MagickImageCollection();
                 collection.Ping(fileBytes, settings);

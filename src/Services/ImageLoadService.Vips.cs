@@ -507,10 +507,9 @@ public static partial class ImageLoadService
             }
 
             var data = image.WriteToMemory<byte>();
-            var stride = bands;
             // libvips writes RGB order while WPF expects BGR, so bytes 0 and 2 of each pixel are
             // swapped in place; alpha in 4-band data is left untouched.
-            for (int i = 0; i < data.Length; i += stride)
+            for (int i = 0; i < data.Length; i += bands)
             {
                 (data[i], data[i + 2]) = (data[i + 2], data[i]);
             }
