@@ -203,8 +203,8 @@ public static partial class ImageLoadService
         {
             if (effectivePreferNative)
             {
-                var rawPage = LoadFullRes(filePath, request.Page);
-                return CreateRasterLoadResult(rawPage, rawPage.PixelWidth, rawPage.PixelHeight, RasterResolutionMode.Native);
+                var nativePage = LoadFullRes(filePath, request.Page);
+                return CreateRasterLoadResult(nativePage, nativePage.PixelWidth, nativePage.PixelHeight, RasterResolutionMode.Native);
             }
 
             var previewPage = LoadPreviewTiffFile(filePath, effectiveTargetLongestEdgePx, progress, request.Page, request.Reason);
