@@ -65,8 +65,8 @@ public static partial class ImageLoadService
     {
         // TIFF page 0 tries libvips streaming, then ImageMagick, then WIC. Every other case tries
         // libvips, then WIC, then ImageMagick.
-        bool preferWic = ext is ".tif" or ".tiff";
-        if (preferWic && page == 0)
+        bool isTiff = ext is ".tif" or ".tiff";
+        if (isTiff && page == 0)
         {
             try
             {
@@ -587,10 +587,10 @@ public static partial class ImageLoadService
                 // ImageMagick is asked too, and the libvips image is disposed on both paths first.
                 if (image.Contains("n-pages") && (int)image.Get("n-pages") > 1)
                 {
-                    ((IDisposable)image).Dispose();
+                    image.Dispose();
                     return true;
                 }
-                ((IDisposable)image).Dispose();
+                image.Dispose();
                 var settings = new ImageMagick.MagickReadSettings { Format = ImageMagick.MagickFormat.Avif };
                 using var collection = new ImageMagick.MagickImageCollection();
                 collection.Ping(fileBytes, settings);
@@ -626,10 +626,10 @@ public static partial class ImageLoadService
             var orient = ReadDisplayOrientation(filePath);
 
             // Prefer the embedded camera preview when one is suitable.
-            var embedded = TryLoadRawEmbeddedPreviewInsteadOfDecode(filePath, out var renderedFromCameraPreview);
+            var embedded = TryLoadRawEmbeddedPreviewInsteadOfDecode(filePath, out var cameraKnown);
             if (embedded != null)
             {
-                CaptureCameraPreviewRenderInfo(filePath, embedded.PixelWidth, embedded.PixelHeight, renderedFromCameraPreview);
+                CaptureCameraPreviewRenderInfo(filePath, embedded.PixelWidth, embedded.PixelHeight, cameraKnown);
                 return EnsureQuarterTurnExifOrientation(embedded, orient);
             }
 
@@ -725,6 +725,6 @@ public static partial class ImageLoadService
     private static bool IsUsableRawDecode(BitmapSource bitmap)
     {
         // Reject implausibly small decodes so the next backend is tried.
-        return bitmap.PixelWidth >= 32 && bitmap.PixelHeight >= 32;
+        return bitmap.PixelWidth >= MinUsableRawDecodePx && bitmap.PixelHeight >= MinUsableRawDecodePx;
     }
 }

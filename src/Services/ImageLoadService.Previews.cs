@@ -203,8 +203,8 @@ public static partial class ImageLoadService
         {
             if (effectivePreferNative)
             {
-                var rawPage = LoadFullRes(filePath, request.Page);
-                return CreateRasterLoadResult(rawPage, rawPage.PixelWidth, rawPage.PixelHeight, RasterResolutionMode.Native);
+                var nativePage = LoadFullRes(filePath, request.Page);
+                return CreateRasterLoadResult(nativePage, nativePage.PixelWidth, nativePage.PixelHeight, RasterResolutionMode.Native);
             }
 
             var previewPage = LoadPreviewTiffFile(filePath, effectiveTargetLongestEdgePx, progress, request.Page, request.Reason);
@@ -302,13 +302,10 @@ public static partial class ImageLoadService
             // A usable embedded camera preview is returned before any full RAW decode is
             // attempted. The reported size comes from the camera preview info rather than the
             // embedded bitmap's size.
-            var embeddedBitmap = TryLoadRawEmbeddedPreviewInsteadOfDecode(filePath, out var embeddedIsJpeg);
+            var embeddedBitmap = TryLoadRawEmbeddedPreviewInsteadOfDecode(filePath, out var cameraKnown);
             if (embeddedBitmap != null)
             {
-                var fullWidth = embeddedBitmap.PixelWidth;
-                var fullHeight = embeddedBitmap.PixelHeight;
-
-                var embeddedRenderInfo = CaptureCameraPreviewRenderInfo(filePath, fullWidth, fullHeight, embeddedIsJpeg);
+                var embeddedRenderInfo = CaptureCameraPreviewRenderInfo(filePath, embeddedBitmap.PixelWidth, embeddedBitmap.PixelHeight, cameraKnown);
                 var embeddedTargetSize = ReportedCameraPreviewSize(filePath, embeddedRenderInfo);
                 var embeddedTargetWidth = embeddedTargetSize.Width;
                 var embeddedTargetHeight = embeddedTargetSize.Height;
@@ -486,7 +483,7 @@ public static partial class ImageLoadService
                 shellBitmap = null;
             }
 
-            if (shellBitmap != null && (Math.Max(shellBitmap.PixelWidth, shellBitmap.PixelHeight) >= 1024))
+            if (shellBitmap != null && (Math.Max(shellBitmap.PixelWidth, shellBitmap.PixelHeight) >= GoodInstantPreviewEdgePx))
             {
                 return shellBitmap;
             }
@@ -560,7 +557,7 @@ public static partial class ImageLoadService
 
         // Anything under 128 px on its longest edge is rejected as too small to be useful.
         var longest = Math.Max(preview.PixelWidth, preview.PixelHeight);
-        if (longest < 128)
+        if (longest < MinInstantPreviewEdgePx)
         {
             return false;
         }
