@@ -260,7 +260,7 @@ public static class LargeImageProxyCacheService
             // Both temp names end in ".building", so startup maintenance sweeps either one if left
             // behind.
             var tempId = $".{Environment.ProcessId}-{Guid.NewGuid():N}";
-            var rawTempPath = proxyPath + tempId + ".raw.building";
+            var rawTempPath = proxyPath + tempId + ".raw" + BuildingSuffix;
             var tempPath = proxyPath + tempId + BuildingSuffix;
             var succeeded = false;
 
@@ -393,8 +393,8 @@ public static class LargeImageProxyCacheService
             // Reported progress maps VIPS' 0..100 onto phaseStart..1. With phaseStart 0.5, VIPS at
             // 50 reports 0.75. TIFF builds start at 0 because they have no separate read phase.
             // The token stops the save itself once cancellation is requested.
-            image.SetProgress(new Progress<int>(delta =>
-                ProxyBuildProgress?.Invoke(sourcePath, phaseStart + span * Math.Clamp(delta, 0, 100) / 100.0)), token);
+            image.SetProgress(new Progress<int>(percent =>
+                ProxyBuildProgress?.Invoke(sourcePath, phaseStart + span * Math.Clamp(percent, 0, 100) / 100.0)), token);
         }
         catch
         {
@@ -521,12 +521,12 @@ public static class LargeImageProxyCacheService
         var rowsPerStrip = (uint)Math.Clamp((48L * 1024 * 1024) / Math.Max(1, width * bands), 1, height);
         using (var output = new FileStream(rawPath, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
         {
-            for (uint before = 0; before < height; before += rowsPerStrip)
+            for (uint y = 0; y < height; y += rowsPerStrip)
             {
                 // The last strip may be shorter than rowsPerStrip so that it never reads past the
                 // bottom row.
-                var rows = (uint)Math.Min(rowsPerStrip, height - before);
-                var strip = pixels.ToByteArray(0, (int)before, width, rows, map)
+                var rows = Math.Min(rowsPerStrip, height - y);
+                var strip = pixels.ToByteArray(0, (int)y, width, rows, map)
                     ?? throw new InvalidOperationException("Pixel export returned no data");
                 output.Write(strip, 0, strip.Length);
             }
