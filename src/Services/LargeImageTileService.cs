@@ -583,7 +583,7 @@ public sealed class LargeImageTileService : IDisposable
         // The level is the longest logical pixel edge times zoom, plus 15 %, clamped to 1 through
         // the native size. Example: 2000 px at zoom 1 gives 2300.
         var requestedLevelPx = Math.Clamp(
-            (int)Math.Ceiling(Math.Ceiling((double)Math.Max(logicalWidthPx, logicalHeightPx)) * zoom * ResolutionOverscanRatio),
+            (int)Math.Ceiling(Math.Max(logicalWidthPx, logicalHeightPx) * zoom * ResolutionOverscanRatio),
             1,
             maxNativeDimension);
 
