@@ -182,7 +182,6 @@ public static partial class PhotoshopFileReader
         {
             long[]? rowOffsets = null;
             int[]? rowLengths = null;
-            long compositeOffset = info.CompositeDataOffset;
             if (info.Compression == 1 &&
                 !TryReadRleRowTable(filePath, info, out rowOffsets, out rowLengths)) return false;
 
@@ -232,7 +231,7 @@ public static partial class PhotoshopFileReader
                             // Raw composites store every plane in full, one after another. Plane
                             // c, row y therefore starts at c × width × height + y × width past the
                             // data offset.
-                            input.Position = compositeOffset + c * channelBytes + (long)y * width;
+                            input.Position = info.CompositeDataOffset + c * channelBytes + (long)y * width;
                             if (!TryFill(input, planes[c])) return false;
                             continue;
                         }
@@ -399,8 +398,8 @@ public static partial class PhotoshopFileReader
                         {
                             // Divides by the real number of columns in the block. The division can
                             // never be by zero.
-                            int column = Math.Min(scale, width - ox * scale);
-                            output[outputBase + ox * 3L] = (byte)Math.Clamp(sums[ox] / Math.Max(1, column), 0, 255);
+                            int blockWidth = Math.Min(scale, width - ox * scale);
+                            output[outputBase + ox * 3L] = (byte)Math.Clamp(sums[ox] / Math.Max(1, blockWidth), 0, 255);
                         }
                     }
                 }
