@@ -83,20 +83,20 @@ public static class ExplorerSortService
     {
         // Each COM object is released in a finally. Any failure for one window is swallowed so the
         // scan goes on to the next window, and a failure of the whole scan yields null.
-        object? shellType = null;
+        object? shellWindowsInstance = null;
         try
         {
             Type? shellWindowsType = Type.GetTypeFromCLSID(CLSID_ShellWindows);
             if (shellWindowsType == null)
                 return null;
 
-            shellType = Activator.CreateInstance(shellWindowsType);
-            if (shellType == null)
+            shellWindowsInstance = Activator.CreateInstance(shellWindowsType);
+            if (shellWindowsInstance == null)
                 return null;
 
             // ShellWindows is used through late binding, so Count and Item come from its
             // automation interface, not from a declared interface.
-            dynamic shellWindows = shellType;
+            dynamic shellWindows = shellWindowsInstance;
             int count = shellWindows.Count;
             for (int i = 0; i < count; i++)
             {
@@ -121,8 +121,8 @@ public static class ExplorerSortService
         catch { }
         finally
         {
-            if (shellType != null)
-                Marshal.ReleaseComObject(shellType);
+            if (shellWindowsInstance != null)
+                Marshal.ReleaseComObject(shellWindowsInstance);
         }
         return null;
     }
@@ -166,7 +166,7 @@ public static class ExplorerSortService
 
                 // SVGIO_ALLVIEW counts every item in the view, not only the selection, and Item
                 // indexes follow the view's current sort order.
-                hr = fv.ItemCount(2 /* SVGIO_ALLVIEW */, out int count);
+                hr = fv.ItemCount(SVGIO_ALLVIEW, out int count);
                 if (hr != 0 || count == 0)
                     return null;
 
@@ -316,18 +316,18 @@ public static class ExplorerSortService
     /// </summary>
     private static List<string>? FindExplorerFileList(Func<List<string>, bool> predicate)
     {
-        object? shellType = null;
+        object? shellWindowsInstance = null;
         try
         {
             Type? shellWindowsType = Type.GetTypeFromCLSID(CLSID_ShellWindows);
             if (shellWindowsType == null)
                 return null;
 
-            shellType = Activator.CreateInstance(shellWindowsType);
-            if (shellType == null)
+            shellWindowsInstance = Activator.CreateInstance(shellWindowsType);
+            if (shellWindowsInstance == null)
                 return null;
 
-            dynamic shellWindows = shellType;
+            dynamic shellWindows = shellWindowsInstance;
             int count = shellWindows.Count;
             for (int i = 0; i < count; i++)
             {
@@ -352,8 +352,8 @@ public static class ExplorerSortService
         catch { }
         finally
         {
-            if (shellType != null)
-                Marshal.ReleaseComObject(shellType);
+            if (shellWindowsInstance != null)
+                Marshal.ReleaseComObject(shellWindowsInstance);
         }
 
         return null;
@@ -365,18 +365,18 @@ public static class ExplorerSortService
     /// </summary>
     public static string DebugGetAllWindowsSummary()
     {
-        object? shellType = null;
+        object? shellWindowsInstance = null;
         try
         {
             Type? shellWindowsType = Type.GetTypeFromCLSID(CLSID_ShellWindows);
             if (shellWindowsType == null)
                 return "no ShellWindows COM";
 
-            shellType = Activator.CreateInstance(shellWindowsType);
-            if (shellType == null)
+            shellWindowsInstance = Activator.CreateInstance(shellWindowsType);
+            if (shellWindowsInstance == null)
                 return "no instance";
 
-            dynamic shellWindows = shellType;
+            dynamic shellWindows = shellWindowsInstance;
             int count = shellWindows.Count;
             List<string> lines = new();
 
@@ -411,8 +411,8 @@ public static class ExplorerSortService
         catch (Exception ex) { return "err: " + ex.Message; }
         finally
         {
-            if (shellType != null)
-                Marshal.ReleaseComObject(shellType);
+            if (shellWindowsInstance != null)
+                Marshal.ReleaseComObject(shellWindowsInstance);
         }
     }
 
@@ -443,7 +443,7 @@ public static class ExplorerSortService
                     return "no IFolderView (type=" + oView.GetType().Name + ")";
                 IFolderView fv = (IFolderView)oView;
 
-                hr = fv.ItemCount(2, out int count);
+                hr = fv.ItemCount(SVGIO_ALLVIEW, out int count);
                 if (hr != 0) return $"ItemCount hr={hr:X}";
                 if (count == 0) return "items=0";
 
@@ -551,7 +551,7 @@ public static class ExplorerSortService
                 if (fv == null)
                     return null;
 
-                hr = fv.ItemCount(2 /* SVGIO_ALLVIEW */, out int count);
+                hr = fv.ItemCount(SVGIO_ALLVIEW, out int count);
                 if (hr != 0 || count == 0)
                     return null;
 
