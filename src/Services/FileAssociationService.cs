@@ -209,7 +209,7 @@ public static class FileAssociationService
         // Index 0 is the application icon and 1 the fallback document icon, so dedicated icons
         // start at 2; this matches FirstPerFormatIconIndex. Example: ".jpg" is first in the list
         // and gets 2, ".jpeg" gets 3, ".png" gets 5.
-        int index = 2; // index 0 = app icon, index 1 = default doc icon
+        int index = FirstPerFormatIconIndex; // index 0 = app icon, index 1 = default doc icon
         foreach (var ext in DedicatedIconExtensions)
             map[ext] = index++;
         return map;
@@ -648,8 +648,7 @@ public static class FileAssociationService
         bool changed = false;
         string exePath = GetExePath();
 
-        const string capabilitiesPath = CapabilitiesKeyPath;
-        using (var key = Registry.CurrentUser.CreateSubKey(capabilitiesPath))
+        using (var key = Registry.CurrentUser.CreateSubKey(CapabilitiesKeyPath))
         {
             if (key is not null)
             {
@@ -676,11 +675,10 @@ public static class FileAssociationService
             }
         }
 
-        const string registeredApplicationsPath = RegisteredApplicationsKeyPath;
-        using (var key = Registry.CurrentUser.CreateSubKey(registeredApplicationsPath))
+        using (var key = Registry.CurrentUser.CreateSubKey(RegisteredApplicationsKeyPath))
         {
             if (key is not null)
-                changed |= SetStringValueIfChanged(key, RegisteredApplicationName, capabilitiesPath);
+                changed |= SetStringValueIfChanged(key, RegisteredApplicationName, CapabilitiesKeyPath);
         }
 
         return changed;
