@@ -153,17 +153,17 @@ public static class ImageMetadataService
         {
             var latRef = gps.GetDescription(GpsDirectory.TagLatitudeRef);
             var lonRef = gps.GetDescription(GpsDirectory.TagLongitudeRef);
-            var latBytes = gps.GetRationalArray(GpsDirectory.TagLatitude);
-            var lonBytes = gps.GetRationalArray(GpsDirectory.TagLongitude);
+            var latRationals = gps.GetRationalArray(GpsDirectory.TagLatitude);
+            var lonRationals = gps.GetRationalArray(GpsDirectory.TagLongitude);
             // Location is set only when both coordinates and both hemisphere references are
             // present; a partial GPS block leaves the position unset.
-            if (latBytes != null && lonBytes != null && latRef != null && lonRef != null)
+            if (latRationals != null && lonRationals != null && latRef != null && lonRef != null)
             {
                 // Hemisphere is taken from the reference letter, so "S" and "W" produce negative
                 // decimal degrees regardless of case.
-                var lat = GeoLocation.DegreesMinutesSecondsToDecimal(latBytes[0], latBytes[1], latBytes[2],
+                var lat = GeoLocation.DegreesMinutesSecondsToDecimal(latRationals[0], latRationals[1], latRationals[2],
                     latRef.Equals("S", StringComparison.OrdinalIgnoreCase));
-                var lon = GeoLocation.DegreesMinutesSecondsToDecimal(lonBytes[0], lonBytes[1], lonBytes[2],
+                var lon = GeoLocation.DegreesMinutesSecondsToDecimal(lonRationals[0], lonRationals[1], lonRationals[2],
                     lonRef.Equals("W", StringComparison.OrdinalIgnoreCase));
                 // Both values must convert before either is stored, so latitude and longitude are
                 // always set as a pair.
