@@ -123,7 +123,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             ? result.DecodedLongestEdgePx
             : Math.Max(result.Bitmap.PixelWidth, result.Bitmap.PixelHeight);
         CurrentResolutionMode = result.ResolutionMode;
-        // Only FullWpf and Tiled count as full resolution. Any other mode leaves room for a later
+        // Only Native and Tiled count as full resolution. Any other mode leaves room for a later
         // upgrade.
         _hasFullRes = result.ResolutionMode is RasterResolutionMode.Native or RasterResolutionMode.Tiled;
         // A finished load satisfies any pending upgrade request.
@@ -262,7 +262,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         var absoluteDelta = requestedLevelPx - currentLevel;
         // A jump of 160 px or more always triggers an upgrade. Smaller jumps must also pass the
         // relative threshold.
-        if (absoluteDelta >= 160)
+        if (absoluteDelta >= ResolutionRequestThresholdPx)
             return true;
 
         // The relative change is measured against the larger of the two levels. For example, going
@@ -453,7 +453,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         _resolutionSettleTimer ??= new DispatcherTimer
         {
-            Interval = TimeSpan.FromMilliseconds(160)
+            Interval = TimeSpan.FromMilliseconds(ResolutionSettleDelayMs)
         };
         _resolutionSettleTimer.Stop();
         // The handler is removed before being added so that repeated calls never attach it twice.
@@ -554,7 +554,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     private double _dpiScale = 1.0;
     private int _viewportWidthPx = 3840;
     private int _viewportHeightPx = 3840;
-    private int _previewTargetPx = 3840;
+    private int _previewTargetPx = DefaultPreviewTargetPx;
     private readonly object _archivePreloadSessionLock = new();
     private int _lastDeletedIndex = -1;
     private readonly Dictionary<string, RawDecodeMode> _rawRenderOverrides = new(StringComparer.OrdinalIgnoreCase);
