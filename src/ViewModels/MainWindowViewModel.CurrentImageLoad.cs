@@ -631,7 +631,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             var debugLogPath = AppPaths.MtpDebugLogPath;
             var sb = new StringBuilder();
             sb.AppendLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}]");
-            sb.AppendLine($"  OS: {System.Environment.OSVersion}");
+            sb.AppendLine($"  OS: {Environment.OSVersion}");
             sb.AppendLine($"  file: {targetFile}");
             sb.AppendLine($"  inetCache: {Environment.GetFolderPath(Environment.SpecialFolder.InternetCache)}");
             sb.AppendLine($"  tempPath: {Path.GetTempPath()}");

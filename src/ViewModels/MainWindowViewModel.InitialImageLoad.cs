@@ -167,9 +167,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     /// reorder the selection to match Explorer's sort on a background thread.
     /// Replaces the navigation list with Explorer-ordered paths once ready.
     /// </summary>
-    private void ReorderSelectionFromExplorerBackground(System.Collections.Generic.List<string> selectedFiles)
+    private void ReorderSelectionFromExplorerBackground(List<string> selectedFiles)
     {
-        System.Collections.Generic.List<string>? ordered;
+        List<string>? ordered;
         try
         {
             ordered = ExplorerSortService.GetExplorerOrderedSelection(selectedFiles);

@@ -279,7 +279,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         var extension = Path.GetExtension(filePath).ToLowerInvariant();
         // An existing proxy for the file is enough to force large image mode, whatever the format.
-        if (Ember.Services.ImageLoadService.HasActiveProxyFor(filePath))
+        if (ImageLoadService.HasActiveProxyFor(filePath))
             return true;
 
         var isTiffLike = extension is ".tif" or ".tiff";
@@ -309,7 +309,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         if (string.IsNullOrWhiteSpace(filePath))
             return false;
 
-        if (Ember.Services.ImageLoadService.HasActiveProxyFor(filePath))
+        if (ImageLoadService.HasActiveProxyFor(filePath))
             return true;
 
         var extension = Path.GetExtension(filePath).ToLowerInvariant();
@@ -331,7 +331,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         if (string.IsNullOrWhiteSpace(filePath) || !IsVeryLargeProbe(probe))
             return false;
 
-        if (Ember.Services.ImageLoadService.HasActiveProxyFor(filePath))
+        if (ImageLoadService.HasActiveProxyFor(filePath))
             return false;
 
         var extension = Path.GetExtension(filePath).ToLowerInvariant();
