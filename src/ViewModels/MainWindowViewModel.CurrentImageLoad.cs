@@ -90,14 +90,14 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 ? null
                 : await ProbeImageAsync(filePath, token);
             IsLargeImageMode = _currentProbeInfo != null && ShouldUseLargeImageMode(filePath, _currentProbeInfo);
-            var isWmfEmfFile = RequiresProtectedPresentationReset(displayName, _currentProbeInfo);
+            var isProtectedResetImage = RequiresProtectedPresentationReset(displayName, _currentProbeInfo);
             _isSvg = ext is ".svg" or ".svgz";
             VectorModeChanged?.Invoke(_isSvg);
 
             // The old image is released before a heavy load only on a real switch that leaves a
             // displayed image behind, and only when the old or the new file needs the protected
             // reset.
-            if (isFileSwitch && hadDisplayedImage && (wasProtectedResetImage || isWmfEmfFile))
+            if (isFileSwitch && hadDisplayedImage && (wasProtectedResetImage || isProtectedResetImage))
             {
                 PrepareImagePresentationResetRequested?.Invoke();
                 await ReleaseCurrentImageBeforeHeavyLoadAsync();
@@ -123,7 +123,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             var cached = _isMtpMode ? null : TryTakePreloadCacheEntry(filePath);
 
             string? archiveSourcePath = null;
-            byte[]? mtpBytes = null;
+            byte[]? sourceBytes = null;
             ImageSource? displaySource = null;
 
             // Archive preload entries carry the extracted bytes; these are kept as the current
@@ -132,7 +132,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             {
                 ClearArchiveCurrentSourceCache();
                 _archiveCurrentBytes = cached.SourceBytes;
-                mtpBytes = cached.SourceBytes;
+                sourceBytes = cached.SourceBytes;
                 _currentProbeInfo = await ProbeImageAsync(cached.SourceBytes, ext, token);
                 IsLargeImageMode = false;
             }
@@ -141,11 +141,11 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 _mtpCurrentBytes = null;
                 var mtpKey = filePath;
                 // Must read on STA thread (Shell COM requirement)
-                mtpBytes = await Task.Run(() => ReadMtpFileOnStaThread(mtpKey));
+                sourceBytes = await Task.Run(() => ReadMtpFileOnStaThread(mtpKey));
                 // A device read gives null on failure. The spinner and state are cleared either
                 // way, but the error toast appears only when the load was not cancelled by
                 // navigation.
-                if (mtpBytes == null || token.IsCancellationRequested)
+                if (sourceBytes == null || token.IsCancellationRequested)
                 {
                     loaded = true;
                     _hasValidImage = false;
@@ -156,8 +156,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                         ErrorToastRequested?.Invoke("Failed to read from device");
                     return;
                 }
-                _mtpCurrentBytes = mtpBytes;
-                _currentProbeInfo = await ProbeImageAsync(mtpBytes, ext, token);
+                _mtpCurrentBytes = sourceBytes;
+                _currentProbeInfo = await ProbeImageAsync(sourceBytes, ext, token);
                 IsLargeImageMode = false;
             }
             else if (_isArchiveMode)
@@ -168,12 +168,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 bool shouldPopulateArchiveDestRoot = !isFileSwitch;
 
                 var (src, path) = await GetArchiveLoadSourceAsync(filePath, ext, shouldPopulateArchiveDestRoot, null, token);
-                mtpBytes = src;
+                sourceBytes = src;
                 archiveSourcePath = path;
 
                 // Extraction can produce bytes, a temp path or neither; neither counts as a
                 // failure.
-                if ((mtpBytes == null && archiveSourcePath == null) || token.IsCancellationRequested)
+                if ((sourceBytes == null && archiveSourcePath == null) || token.IsCancellationRequested)
                 {
                     loaded = true;
                     _hasValidImage = false;
@@ -191,7 +191,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 }
                 else
                 {
-                    _currentProbeInfo = await ProbeImageAsync(mtpBytes!, ext, token);
+                    _currentProbeInfo = await ProbeImageAsync(sourceBytes!, ext, token);
                 }
                 IsLargeImageMode = false;
             }
@@ -252,8 +252,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     animData = await Task.Run(() =>
                     {
                         token.ThrowIfCancellationRequested();
-                        var result = mtpBytes != null
-                            ? ImageLoadService.LoadAnimatedImage(mtpBytes, ext, GetPreviewTargetPx())
+                        var result = sourceBytes != null
+                            ? ImageLoadService.LoadAnimatedImage(sourceBytes, ext, GetPreviewTargetPx())
                             : !string.IsNullOrWhiteSpace(archiveSourcePath)
                                 ? ImageLoadService.LoadAnimatedImage(archiveSourcePath!, GetPreviewTargetPx())
                                 : ImageLoadService.LoadAnimatedImage(filePath, GetPreviewTargetPx());
@@ -338,7 +338,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                         var request = CreateCurrentLoadRequest(RasterLoadReason.Initial);
                         // This local "loaded" shadows the outer flag inside the lambda; the outer
                         // flag is set after the await.
-                        var loaded = LoadRasterLevelFromSource(filePath, ext, request, mtpBytes, archiveSourcePath, progress);
+                        var loaded = LoadRasterLevelFromSource(filePath, ext, request, sourceBytes, archiveSourcePath, progress);
                         token.ThrowIfCancellationRequested();
                         return loaded;
                     }, token);
@@ -376,13 +376,13 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
             var animFrameCount = _isAnimated ? _animationFrames?.Length : null;
             var frameCount = animFrameCount;
-            var capturedMtpBytes = mtpBytes;
+            var capturedSourceBytes = sourceBytes;
             var capturedArchivePath = archiveSourcePath;
             var displayNameForInfo = (_isMtpMode || _isArchiveMode) ? displayName : filePath;
             ArchiveService.ArchiveEntryInfo? archiveEntry = null;
             if (_isArchiveMode && _archiveMetadata?.TryGetValue(filePath, out var entry) == true)
                 archiveEntry = entry;
-            ApplyImmediateImageInfo(filePath, displayNameForInfo, capturedMtpBytes, capturedArchivePath, archiveEntry, frameCount);
+            ApplyImmediateImageInfo(filePath, displayNameForInfo, capturedSourceBytes, capturedArchivePath, archiveEntry, frameCount);
             _hasValidImage = true;
             RefreshRatingAvailability();
             RefreshViewerOverrideAvailability(false);
@@ -393,7 +393,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             if (ext is ".tiff" or ".tif" or ".pdf" or ".dcx")
             {
                 // Detect multi-page: use already decoded bytes to avoid UI thread file read
-                var pageBytes = capturedMtpBytes;
+                var pageBytes = capturedSourceBytes;
                 var pageArchivePath = capturedArchivePath;
                 var pageExt = ext;
                 _ = Task.Run(() => pageBytes != null
@@ -516,9 +516,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                         : _isArchiveMode ? GetArchiveDisplayName(filePath)
                         : filePath;
         var ext = Path.GetExtension(displayName).ToLowerInvariant();
-        var cachedMtpBytes = _isMtpMode ? _mtpCurrentBytes
-                           : _isArchiveMode ? _archiveCurrentBytes
-                           : null;
+        var cachedSourceBytes = _isMtpMode ? _mtpCurrentBytes
+                              : _isArchiveMode ? _archiveCurrentBytes
+                              : null;
         string? archiveSourcePath = _isArchiveMode ? GetCurrentArchiveTempPath(filePath) : null;
 
         if (showSpinner)
@@ -527,12 +527,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         try
         {
             // For archives the backing bytes/path may not exist yet; fetch them first.
-            if (_isArchiveMode && cachedMtpBytes == null && archiveSourcePath == null)
+            if (_isArchiveMode && cachedSourceBytes == null && archiveSourcePath == null)
             {
                 var (src, path) = await GetArchiveLoadSourceAsync(filePath, ext, false, null, token);
-                cachedMtpBytes = src;
+                cachedSourceBytes = src;
                 archiveSourcePath = path;
-                if (cachedMtpBytes == null && archiveSourcePath == null)
+                if (cachedSourceBytes == null && archiveSourcePath == null)
                     return;
             }
 
@@ -543,7 +543,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     LoadProgressChanged?.Invoke(p);
             });
             var result = await Task.Run(() => LoadRasterLevelFromSource(
-                filePath, ext, request, cachedMtpBytes, archiveSourcePath, refineProgress), token);
+                filePath, ext, request, cachedSourceBytes, archiveSourcePath, refineProgress), token);
 
             // The result is dropped if the file or page changed while decoding, even when the
             // token was not cancelled.
