@@ -374,8 +374,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // Window title
             UpdateWindowTitle();
 
-            var animFrameCount = _isAnimated ? _animationFrames?.Length : null;
-            var frameCount = animFrameCount;
+            var frameCount = _isAnimated ? _animationFrames?.Length : null;
             var capturedSourceBytes = sourceBytes;
             var capturedArchivePath = archiveSourcePath;
             var displayNameForInfo = (_isMtpMode || _isArchiveMode) ? displayName : filePath;

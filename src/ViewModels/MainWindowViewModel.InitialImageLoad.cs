@@ -32,11 +32,11 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         // path. An empty string is used when none of them is set.
         var effectiveFilePath = filePath ?? _navigation.CurrentFile ?? _currentFilePath ?? string.Empty;
 
-        IReadOnlyList<string>? packagedList = null;
+        IReadOnlyList<string>? explicitFiles = null;
         IReadOnlyList<string>? directoryList = null;
 
         if (_navigation.IsExplicitList)
-            packagedList = _navigation.GetFileList();
+            explicitFiles = _navigation.GetFileList();
         else if (_navigation.TotalCount > 0)
             directoryList = _navigation.GetFileList();
 
@@ -44,7 +44,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             effectiveFilePath,
             IsArchiveMode,
             forcedViewerKind,
-            packagedList,
+            explicitFiles,
             _navigation.PreserveOrder,
             SortOrder,
             SortDirection,
