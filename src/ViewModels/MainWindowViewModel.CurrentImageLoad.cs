@@ -336,11 +336,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     {
                         token.ThrowIfCancellationRequested();
                         var request = CreateCurrentLoadRequest(RasterLoadReason.Initial);
-                        // This local "loaded" shadows the outer flag inside the lambda; the outer
-                        // flag is set after the await.
-                        var loaded = LoadRasterLevelFromSource(filePath, ext, request, sourceBytes, archiveSourcePath, progress);
+                        var rasterResult = LoadRasterLevelFromSource(filePath, ext, request, sourceBytes, archiveSourcePath, progress);
                         token.ThrowIfCancellationRequested();
-                        return loaded;
+                        return rasterResult;
                     }, token);
                     displaySource = result.Bitmap;
                     ApplyRasterLoadResult(result);
