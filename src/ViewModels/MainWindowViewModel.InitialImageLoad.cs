@@ -359,13 +359,13 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         var displayName = IsTemporaryCacheLocation(filePath)
             ? StripCacheSuffix(Path.GetFileName(filePath))
             : Path.GetFileName(filePath);
-        var statusDisplayName = displayName;
-        if (statusDisplayName.Length > 80)
-            statusDisplayName = string.Concat(
-                statusDisplayName.AsSpan(0, 77), "...");
+        var titleDisplayName = displayName;
+        if (titleDisplayName.Length > 80)
+            titleDisplayName = string.Concat(
+                titleDisplayName.AsSpan(0, 77), "...");
         _currentStatusName   = displayName;
-        _currentTitleName    = statusDisplayName;
-        WindowTitle = statusDisplayName + " - Ember";
+        _currentTitleName    = titleDisplayName;
+        WindowTitle = titleDisplayName + " - Ember";
 
         try
         {
