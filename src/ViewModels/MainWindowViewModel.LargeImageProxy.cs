@@ -333,7 +333,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     private void OnLargeImageProxyReady(string originalPath, string proxyPath)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)
             return;
 
@@ -361,7 +361,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     private void OnLargeImageProxyBuildProgress(string originalPath, double fraction)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)
             return;
 
@@ -382,7 +382,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     private void OnLargeImageProxyPreviewReady(string originalPath, BitmapSource preview)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)
             return;
 
@@ -418,7 +418,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     private void OnLargeImageProxyBuildFailed(string originalPath, string reason)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)
             return;
 

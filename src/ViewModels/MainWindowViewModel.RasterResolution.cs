@@ -656,8 +656,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         ToggleExifPanelCommand = new RelayCommand(() => { IsExifPanelVisible = !IsExifPanelVisible; });
         ToggleSlideshowCommand = new RelayCommand(ToggleSlideshow, () => IsSlideshowRunning || CanStartSlideshow);
         ToggleInfoBarCommand = new RelayCommand(() => { IsStatusDetailsVisible = !IsStatusDetailsVisible; });
-        CloseCommand = new RelayCommand(() => { System.Windows.Application.Current.MainWindow?.Close(); });
-        MinimizeCommand = new RelayCommand(() => { if (System.Windows.Application.Current.MainWindow is { } w) w.WindowState = System.Windows.WindowState.Minimized; });
+        CloseCommand = new RelayCommand(() => { Application.Current.MainWindow?.Close(); });
+        MinimizeCommand = new RelayCommand(() => { if (Application.Current.MainWindow is { } w) w.WindowState = WindowState.Minimized; });
         SortByDateCommand = new RelayCommand(() => SetSortOrder(ImageSortOrder.Date), () => !_isMtpMode);
         SortByNameCommand = new RelayCommand(() => SetSortOrder(ImageSortOrder.Alphabetical), () => !_isMtpMode);
         SortByRandomCommand = new RelayCommand(() => SetSortOrder(ImageSortOrder.Random), () => !_isMtpMode);
