@@ -32,11 +32,11 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         // path. An empty string is used when none of them is set.
         var effectiveFilePath = filePath ?? _navigation.CurrentFile ?? _currentFilePath ?? string.Empty;
 
-        IReadOnlyList<string>? packagedList = null;
+        IReadOnlyList<string>? explicitFiles = null;
         IReadOnlyList<string>? directoryList = null;
 
         if (_navigation.IsExplicitList)
-            packagedList = _navigation.GetFileList();
+            explicitFiles = _navigation.GetFileList();
         else if (_navigation.TotalCount > 0)
             directoryList = _navigation.GetFileList();
 
@@ -44,7 +44,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             effectiveFilePath,
             IsArchiveMode,
             forcedViewerKind,
-            packagedList,
+            explicitFiles,
             _navigation.PreserveOrder,
             SortOrder,
             SortDirection,
@@ -167,9 +167,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     /// reorder the selection to match Explorer's sort on a background thread.
     /// Replaces the navigation list with Explorer-ordered paths once ready.
     /// </summary>
-    private void ReorderSelectionFromExplorerBackground(System.Collections.Generic.List<string> selectedFiles)
+    private void ReorderSelectionFromExplorerBackground(List<string> selectedFiles)
     {
-        System.Collections.Generic.List<string>? ordered;
+        List<string>? ordered;
         try
         {
             ordered = ExplorerSortService.GetExplorerOrderedSelection(selectedFiles);
@@ -359,13 +359,13 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         var displayName = IsTemporaryCacheLocation(filePath)
             ? StripCacheSuffix(Path.GetFileName(filePath))
             : Path.GetFileName(filePath);
-        var statusDisplayName = displayName;
-        if (statusDisplayName.Length > 80)
-            statusDisplayName = string.Concat(
-                statusDisplayName.AsSpan(0, 77), "...");
+        var titleDisplayName = displayName;
+        if (titleDisplayName.Length > 80)
+            titleDisplayName = string.Concat(
+                titleDisplayName.AsSpan(0, 77), "...");
         _currentStatusName   = displayName;
-        _currentTitleName    = statusDisplayName;
-        WindowTitle = statusDisplayName + " - Ember";
+        _currentTitleName    = titleDisplayName;
+        WindowTitle = titleDisplayName + " - Ember";
 
         try
         {
