@@ -530,7 +530,7 @@ public partial class MainWindowViewModel
         _instantPreviewEdgePx = Math.Max(preview.PixelWidth, preview.PixelHeight);
         // A preview whose longer edge is under 700 px is not shown, though the native size and
         // edge length stay recorded.
-        if (_instantPreviewEdgePx < 700)
+        if (_instantPreviewEdgePx < CoarseInstantPreviewEdgePx)
             return false;
 
         ImageSource = preview;

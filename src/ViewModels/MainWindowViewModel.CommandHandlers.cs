@@ -74,7 +74,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     // before their decode starts.
                     if (neighbourIsSlowToDecode)
                     {
-                        await Task.Delay(700, ct);
+                        await Task.Delay(PreloadSettleMs, ct);
                     }
 
                     ct.ThrowIfCancellationRequested();
