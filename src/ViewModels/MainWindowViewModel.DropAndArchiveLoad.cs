@@ -123,11 +123,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 LoadCurrentImage();
 
             // Kick off the explorer ordering read in the background so it doesn't block the UI.
-            var fileListForSort = imageFilesOnly;
             // The Explorer order is read on an STA thread, as COM shell calls need that apartment.
             // It is a background thread so it cannot keep the process alive on exit.
             var sortThread = new Thread(() =>
-                ReorderSelectionFromExplorerBackground(fileListForSort));
+                ReorderSelectionFromExplorerBackground(imageFilesOnly));
             sortThread.SetApartmentState(ApartmentState.STA);
             sortThread.IsBackground = true;
             sortThread.Start();
@@ -152,13 +151,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         LoadCurrentImage();
         
         // Capture values before starting background thread
-        var targetFile = file;
         // The sort settings are copied here because the background thread must not read fields the
         // UI thread may change meanwhile.
         var capturedSortOrder = _sortOrder;
         var capturedSortDirection = _sortDirection;
         
-        var thread = new Thread(() => LoadExplorerFileListBackground(targetFile, capturedSortOrder, capturedSortDirection));
+        var thread = new Thread(() => LoadExplorerFileListBackground(file, capturedSortOrder, capturedSortDirection));
         thread.SetApartmentState(ApartmentState.STA);
         thread.IsBackground = true;
         thread.Start();
@@ -739,8 +737,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 {
                     // Entries with no date sort before dated ones in ascending order, because
                     // Nullable.Compare ranks null as smallest.
-                    var dateA = _archiveMetadata?.TryGetValue(a, out var metaA) == true ? metaA.LastModified : (DateTime?)null;
-                    var dateB = _archiveMetadata?.TryGetValue(b, out var metaB) == true ? metaB.LastModified : (DateTime?)null;
+                    var dateA = _archiveMetadata?.TryGetValue(a, out var metaA) == true ? metaA.LastModified : null;
+                    var dateB = _archiveMetadata?.TryGetValue(b, out var metaB) == true ? metaB.LastModified : null;
                     var result = Nullable.Compare(dateA, dateB);
                     return desc ? -result : result;
                 });

@@ -514,8 +514,7 @@ namespace Ember.ViewModels
                     return;
                 }
 
-                var mergedInfo = MergeDetailedMetadata(CurrentImageInfo, detailedInfo);
-                CurrentImageInfo = mergedInfo;
+                CurrentImageInfo = MergeDetailedMetadata(CurrentImageInfo, detailedInfo);
 
                 // If fast AI section was empty, fill it from the detailed result
                 if (CurrentAiInfo is null && detailedInfo.Ai is not null)
