@@ -289,7 +289,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         // 4c. Archive current-source cache: stale bytes survive only until next display.
         ClearArchiveCurrentSourceCache();
 
-        // 3d. Filmstrip thumbnails — rebuilt lazily when the filmstrip is shown again.
+        // 4d. Filmstrip thumbnails — rebuilt lazily when the filmstrip is shown again.
         CancelFilmstripThumbnailLoading(true);
 
         // 5. Animation buffers — the big one (multi-MB BitmapSource list).
