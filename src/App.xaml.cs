@@ -80,11 +80,11 @@ public partial class App : WpfApp
 
         // Determine the path to open: a folder takes priority over a file
         string? fileToOpen = null;
-        var fromCliArg = false; // true when the path is a folder
+        var isFolder = false; // true when the path is a folder
         if (!string.IsNullOrWhiteSpace(cliArgs.FolderPath))
         {
             fileToOpen = cliArgs.FolderPath;
-            fromCliArg = true;
+            isFolder = true;
         }
         else if (!string.IsNullOrWhiteSpace(cliArgs.FilePath))
         {
@@ -92,7 +92,7 @@ public partial class App : WpfApp
         }
 
         // Folder paths are not checked for existence here; file paths must exist.
-        var hasValidPath = !string.IsNullOrWhiteSpace(fileToOpen) && (fromCliArg || File.Exists(fileToOpen));
+        var hasValidPath = !string.IsNullOrWhiteSpace(fileToOpen) && (isFolder || File.Exists(fileToOpen));
 
         // If this is a real "open with" launch (folder or file), enforce single-instance.
         if (hasValidPath)
@@ -113,13 +113,13 @@ public partial class App : WpfApp
             else
             {
                 // Mutex already owned — forward the file(s) to the running instance and exit.
-                var forwardedFiles = SendFilesToExistingInstance(args);
+                var unforwardedFiles = SendFilesToExistingInstance(args);
                 _instanceMutex.Dispose();
                 _instanceMutex = null;
 
                 // This holds the paths that could not be delivered, and any folder. It is empty
                 // when every existing file was sent, or when no argument named an existing path.
-                if (forwardedFiles.Length == 0)
+                if (unforwardedFiles.Length == 0)
                 {
                     // All files were successfully sent to the existing instance.
                     Shutdown();
@@ -128,7 +128,7 @@ public partial class App : WpfApp
 
                 // Pipe was unavailable for the remaining files, or a folder was named — fall
                 // through so this instance takes ownership and loads them itself.
-                args = forwardedFiles;
+                args = unforwardedFiles;
                 cliArgs = CommandLineParser.Parse(args);
                 // This process never owns the mutex, so it starts no pipe server and no batch
                 // timer, and later launches cannot forward into it.
