@@ -298,13 +298,13 @@ public partial class MainWindow : Window, IViewerWindow
     void PositionOnPreviousMonitor()
     {
         WindowStartupLocation = WindowStartupLocation.Manual;
-        _needsMonitorPositioning = true;
+        _savedBoundsApplied = true;
     }
 
     void ApplyWindowedStyling()
     {
         Backdrop.Opacity = 1;
-        Backdrop.Background = CreateBackdropBrush(toMaximized: true);
+        Backdrop.Background = CreateBackdropBrush(windowed: true);
         WindowChrome.CornerRadius = new System.Windows.CornerRadius(8);
         WindowChrome.BorderThickness = new System.Windows.Thickness(1.5);
         WindowChrome.BorderBrush = new SolidColorBrush(Color.FromRgb(58, 58, 58));
@@ -450,7 +450,7 @@ public partial class MainWindow : Window, IViewerWindow
         {
             Backdrop.BeginAnimation(OpacityProperty, null);
             Backdrop.Opacity = 1;
-            Backdrop.Background = CreateBackdropBrush(toMaximized: false);
+            Backdrop.Background = CreateBackdropBrush(windowed: false);
             TopGradient.Visibility = Visibility.Collapsed;
         }
     }

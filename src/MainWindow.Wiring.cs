@@ -62,7 +62,7 @@ public partial class MainWindow : Window, IViewerWindow
     private bool _isVectorContent;
     private bool _isRasterInteractionActive;
     private bool _isActualSizeNativeClampActive;
-    private bool _needsMonitorPositioning;
+    private bool _savedBoundsApplied;
     private int _viewModeTransitionGeneration;
     private ViewModeTransitionState? _pendingViewModeTransition;
     private double _currentZoomTransform = 1;
@@ -737,7 +737,7 @@ public partial class MainWindow : Window, IViewerWindow
         }
         else
         {
-            Backdrop.Background = CreateBackdropBrush(toMaximized: false);
+            Backdrop.Background = CreateBackdropBrush(windowed: false);
             WindowChrome.CornerRadius = new CornerRadius(0);
             WindowChrome.BorderThickness = new Thickness(0);
             AppIcon.Visibility = Visibility.Collapsed;
@@ -750,8 +750,8 @@ public partial class MainWindow : Window, IViewerWindow
     /// True gives the solid backdrop of the windowed styling, false the translucent full-screen
     /// one that lets the desktop show faintly.
     /// </summary>
-    private static Brush CreateBackdropBrush(bool toMaximized)
-        => new SolidColorBrush(toMaximized ? Color.FromRgb(24, 24, 24) : Color.FromArgb(230, 8, 8, 8));
+    private static Brush CreateBackdropBrush(bool windowed)
+        => new SolidColorBrush(windowed ? Color.FromRgb(24, 24, 24) : Color.FromArgb(230, 8, 8, 8));
 
     private void ApplyWindowActiveState(bool isActive)
     {
@@ -782,9 +782,9 @@ public partial class MainWindow : Window, IViewerWindow
     private void SetDynamicWindowSize()
     {
         // Bounds saved by the last session were applied in the constructor.
-        if (_needsMonitorPositioning)
+        if (_savedBoundsApplied)
         {
-            _needsMonitorPositioning = false;
+            _savedBoundsApplied = false;
             return;
         }
 
