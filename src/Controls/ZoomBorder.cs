@@ -157,7 +157,7 @@ namespace Ember.Controls
         }
 
         private double _maxZoom = DefaultMaxZoom;
-        private double _lastCacheScale = 2d;
+        private double _lastCacheScale = RasterMinCacheScale;
         private bool _isVectorContent;
         private bool _isInteracting;
         private bool _useExternalTransforms;
@@ -263,7 +263,7 @@ namespace Ember.Controls
                 _isVectorContent = value;
                 // Resetting the last scale makes the next update rebuild the cache decision for
                 // the new content type.
-                _lastCacheScale = 2d;
+                _lastCacheScale = RasterMinCacheScale;
                 UpdateCacheScale(CurrentTransformZoom);
             }
         }
@@ -309,16 +309,12 @@ namespace Ember.Controls
             this._child = element;
 
             // Compose transforms: Scale then Translate
-            var scaleTransform = new ScaleTransform(1.0, 1.0);
-            var translateTransform = new TranslateTransform(0.0, 0.0);
-            
-            // Update global references for external access if needed
-            _scale = scaleTransform;
-            _translate = translateTransform;
+            _scale = new ScaleTransform(1.0, 1.0);
+            _translate = new TranslateTransform(0.0, 0.0);
 
             var transformGroup = new TransformGroup();
-            transformGroup.Children.Add(scaleTransform);
-            transformGroup.Children.Add(translateTransform);
+            transformGroup.Children.Add(_scale);
+            transformGroup.Children.Add(_translate);
             _child.RenderTransform = transformGroup;
             // The origin is the element center, so scaling happens around the center and translate
             // 0,0 means centered.
