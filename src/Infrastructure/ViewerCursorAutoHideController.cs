@@ -107,13 +107,13 @@ public sealed class ViewerCursorAutoHideController : IDisposable
         {
             // Both flags are true when the position equals the last recorded one. Without a screen
             // position, the source comparison alone decides.
-            var sourcePositionChanged = _hasLastCursorPos && position == _lastCursorPos;
-            var screenPositionChanged = screenPositionKnown
+            var sourcePositionUnchanged = _hasLastCursorPos && position == _lastCursorPos;
+            var screenPositionUnchanged = screenPositionKnown
                 ? _hasLastScreenCursorPos && screenPosition == _lastScreenCursorPos
-                : sourcePositionChanged;
+                : sourcePositionUnchanged;
             // Only a change in either position counts as movement. Repeated events at the same
             // point neither show the cursor nor restart the idle timer.
-            positionUnchanged = sourcePositionChanged && screenPositionChanged;
+            positionUnchanged = sourcePositionUnchanged && screenPositionUnchanged;
 
             if (!positionUnchanged)
             {
