@@ -13,7 +13,7 @@ internal sealed record PanoramaHostLoadCommand(
     /// Fixed type tag for every load command; as a get-only property it is still written by the
     /// serializer.
     /// </summary>
-    public string Type => "load";
+    public string Type => PanoramaHostContract.CommandTypes.Load;
 }
 
 internal sealed record PanoramaHostPanoData(
@@ -45,8 +45,8 @@ internal sealed record PanoramaHostSimpleCommand(string Type) : IPanoramaHostCom
 
 internal static class PanoramaHostCommands
 {
-    internal static PanoramaHostSimpleCommand ZoomIn { get; } = new("zoomIn");
-    internal static PanoramaHostSimpleCommand ZoomOut { get; } = new("zoomOut");
-    internal static PanoramaHostSimpleCommand ResetView { get; } = new("resetView");
-    internal static PanoramaHostSimpleCommand ToggleAutoRotate { get; } = new("toggleAutoRotate");
+    internal static PanoramaHostSimpleCommand ZoomIn { get; } = new(PanoramaHostContract.CommandTypes.ZoomIn);
+    internal static PanoramaHostSimpleCommand ZoomOut { get; } = new(PanoramaHostContract.CommandTypes.ZoomOut);
+    internal static PanoramaHostSimpleCommand ResetView { get; } = new(PanoramaHostContract.CommandTypes.ResetView);
+    internal static PanoramaHostSimpleCommand ToggleAutoRotate { get; } = new(PanoramaHostContract.CommandTypes.ToggleAutoRotate);
 }

@@ -159,7 +159,7 @@ public sealed class ViewerFilmstripInteractionController : IDisposable
         if (!_mouseDragging)
         {
             // 6 device-independent pixels separate a click from a drag.
-            if (Math.Abs(deltaX) < 6)
+            if (Math.Abs(deltaX) < ViewerFilmstripLayoutHelper.DragStartThresholdDip)
             {
                 return;
             }
