@@ -296,8 +296,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         _animationFrames = null;
         _frameDelays = null;
 
-        // 6. Probe + path state — lets MainWindow.DisplayFromVmFile and
-        //    CanvasController.ShowStatic/ShowAnimation bail on stale state.
+        // 6. Probe + path state — lets later display callbacks bail on stale state.
         _currentProbeInfo = null;
         _currentFilePath = null;
         _currentStatusName = string.Empty;
@@ -332,8 +331,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         LargeImageProxyCacheService.ProxyBuildProgress -= OnLargeImageProxyBuildProgress;
         LargeImageProxyCacheService.ProxyPreviewReady -= OnLargeImageProxyPreviewReady;
 
-        // Cancel pending content loads first so ApplyLoadedMetadataToImageInfo
-        // and similar continuations can't fire after we've torn down state.
+        // Cancel pending content loads first so their continuations can't fire
+        // after we've torn down state.
         Interlocked.Increment(ref _pendingFolderLoadVersion);
         CancelPendingArchiveLoad();
 
